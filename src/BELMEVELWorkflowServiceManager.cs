@@ -2658,7 +2658,7 @@ namespace WelreVia
             }
         }
 
-        string GetCurrentWorkflowHeaderVersion(string ConnectionString, string WorkflowName, string KeyId)
+        internal static string GetCurrentWorkflowHeaderVersion(string ConnectionString, string WorkflowName, string KeyId)
         {
             SqlConnection myConnection = null;
             try

@@ -2,7 +2,7 @@ using System;
 using System.ServiceModel;
 using System.IO;
 using System.Linq;
-using SYSPROWorkflowInstance;
+using BELMEVELInstanceLibrary;
 using WelreVia.Helper;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,13 +18,13 @@ namespace WelreVia
                             AddressFilterMode = AddressFilterMode.Any)]
     public class SYSPROWorkflowService : ISYSPROWorkflowService, ISYSPROWorkflowServiceRest, IDisposable
     {
-        SYSPROWorkflowServiceManager WorkflowServiceManager;
+        BELMEVELWorkflowServiceManager WorkflowServiceManager;
 
         public SYSPROWorkflowService()
         {
             try
             {
-                WorkflowServiceManager = new SYSPROWorkflowServiceManager();
+                WorkflowServiceManager = new BELMEVELWorkflowServiceManager();
 
                 AppDomain currentDomain = AppDomain.CurrentDomain;
                 currentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
@@ -71,7 +71,7 @@ namespace WelreVia
 
         #region Methods
 
-        public SYSPROHostLibrary.SYSPROOutput CreateNewWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode, string WorkflowType)
+        public BELMEVELHostLibrary.BELMEVELOutput CreateNewWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode, string WorkflowType)
         {
             try
             {
@@ -85,7 +85,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput StartAllWorkflows(string Instance)
+        public BELMEVELHostLibrary.BELMEVELOutput StartAllWorkflows(string Instance)
         {
             try
             {
@@ -99,13 +99,13 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetAllWorkflows(string Instance, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput GetAllWorkflows(string Instance, string CompanyCode)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("GetAllWorkflows - Instance: {0}; CompanyCode: {1};", Instance, CompanyCode));
 
-                SYSPROHostLibrary.SYSPROListOutput output = new SYSPROHostLibrary.SYSPROListOutput();
+                BELMEVELHostLibrary.BELMEVELListOutput output = new BELMEVELHostLibrary.BELMEVELListOutput();
                 output.ListOutput = WorkflowServiceManager.GetAllWorkflows(Instance.ToUpper(), CompanyCode);
                 return output;
             }
@@ -115,7 +115,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput RemoveAllWorkflows(string Instance, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput RemoveAllWorkflows(string Instance, string CompanyCode)
         {
             try
             {
@@ -129,7 +129,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetWorkflowOperations(string Instance, string WorkflowName, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput GetWorkflowOperations(string Instance, string WorkflowName, string CompanyCode)
         {
             try
             {
@@ -142,7 +142,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput SendMessage(string Instance, string WorkflowName, string OperationName, string InputXml, string CompanyCode, string ContractName, string WaitReply)
+        public BELMEVELHostLibrary.BELMEVELOutput SendMessage(string Instance, string WorkflowName, string OperationName, string InputXml, string CompanyCode, string ContractName, string WaitReply)
         {
             try
             {
@@ -169,7 +169,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput LoadAllCompanyDetails(string Instance, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput LoadAllCompanyDetails(string Instance, string CompanyCode)
         {
             try
             {
@@ -183,13 +183,13 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput ValidateDirectoryExists(string FullDirectoryPath, bool CreateFolder)
+        public BELMEVELHostLibrary.BELMEVELOutput ValidateDirectoryExists(string FullDirectoryPath, bool CreateFolder)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("ValidateDirectoryExists - FullDirectoryPath: {0}; CreateFolder: {1};", FullDirectoryPath, CreateFolder));
 
-                SYSPROHostLibrary.SYSPROOutput output = new SYSPROHostLibrary.SYSPROOutput();
+                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
 
                 if (!Directory.Exists(FullDirectoryPath))
                 {
@@ -217,7 +217,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetAvailableInstances()
+        public BELMEVELHostLibrary.BELMEVELOutput GetAvailableInstances()
         {
             try
             {
@@ -230,7 +230,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput SendTemplatedEmail(string ToAddresses, string FromAddress, string SmtpHost, string SmtpPort, string Instance, string MessageType, string CompanyCode, string Username, string Password, string SSLEnabled)
+        public BELMEVELHostLibrary.BELMEVELOutput SendTemplatedEmail(string ToAddresses, string FromAddress, string SmtpHost, string SmtpPort, string Instance, string MessageType, string CompanyCode, string Username, string Password, string SSLEnabled)
         {
             try
             {
@@ -241,7 +241,7 @@ namespace WelreVia
 
                 HostHelper.SendEmail("This is a SYSPRO Workflow Service Notification Test Email.", EventLogEntryType.Information, ToAddresses, FromAddress, SmtpHost, SmtpPort, CompanyCode, Instance, Username, Password, isSSLEnabled, false, true);
 
-                return new SYSPROHostLibrary.SYSPROOutput { Message = "Test Notification Email sent successfully.", IsError = false };
+                return new BELMEVELHostLibrary.BELMEVELOutput { Message = "Test Notification Email sent successfully.", IsError = false };
             }
             catch (Exception ex)
             {
@@ -256,7 +256,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput SendTemplatedEmailExchange(string ToAddresses, string FromAddress, string ExchangeAddress, string ExchangeDomain, string Instance, string CompanyCode, string ExchangeUsername, string ExchangePassword, string ExchangeVersion, string ExchangeValidateCertificate)
+        public BELMEVELHostLibrary.BELMEVELOutput SendTemplatedEmailExchange(string ToAddresses, string FromAddress, string ExchangeAddress, string ExchangeDomain, string Instance, string CompanyCode, string ExchangeUsername, string ExchangePassword, string ExchangeVersion, string ExchangeValidateCertificate)
         {
             try
             {
@@ -270,7 +270,7 @@ namespace WelreVia
 
                 HostHelper.SendEmailExchange("This is a SYSPRO Workflow Service Notification Test Email.", EventLogEntryType.Information, ToAddresses, FromAddress, ExchangeAddress, ExchangeDomain, ExchangeVersion, CompanyCode, Instance, ExchangeUsername, ExchangePassword, isSSLEnabled, true);
 
-                return new SYSPROHostLibrary.SYSPROOutput { Message = "Test Notification Email sent successfully.", IsError = false };
+                return new BELMEVELHostLibrary.BELMEVELOutput { Message = "Test Notification Email sent successfully.", IsError = false };
             }
             catch (Exception ex)
             {
@@ -278,7 +278,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetWorkflowOperationParameters(string Instance, string WorkflowName, string OperationName, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput GetWorkflowOperationParameters(string Instance, string WorkflowName, string OperationName, string CompanyCode)
         {
             try
             {
@@ -296,7 +296,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput StopWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput StopWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode)
         {
             try
             {
@@ -310,7 +310,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput ForceStopWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput ForceStopWorkflow(string Instance, string WorkflowName, string Version, string CompanyCode)
         {
             try
             {
@@ -324,7 +324,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput StopAllWorkflows(string Instance)
+        public BELMEVELHostLibrary.BELMEVELOutput StopAllWorkflows(string Instance)
         {
             try
             {
@@ -338,7 +338,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetCurrentState(string Instance, string WorkflowName, string KeyId, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput GetCurrentState(string Instance, string WorkflowName, string KeyId, string CompanyCode)
         {
             try
             {
@@ -346,7 +346,7 @@ namespace WelreVia
                 string Simple = string.Empty;
                 string Xml = string.Empty;
 
-                return new SYSPROHostLibrary.SYSPROOutput
+                return new BELMEVELHostLibrary.BELMEVELOutput
                 {
                     IsError = false,
                     Message = WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml)
@@ -365,7 +365,7 @@ namespace WelreVia
                 HostHelper.LogMessage(string.Format("CurrentActivity - Instance: {0}; WorkflowName: {1}; KeyId: {2}; CompanyCode: {3};", Instance, WorkflowName, KeyId, CompanyCode));
                 string Simple = string.Empty;
                 string Xml = string.Empty;
-                SYSPROHostLibrary.SYSPROOutput output = new SYSPROHostLibrary.SYSPROOutput();
+                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
                 WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml);
                 return GetStream(Simple);
             }
@@ -387,7 +387,7 @@ namespace WelreVia
                 HostHelper.LogMessage(string.Format("CurrentActivityStatus - Instance: {0}; WorkflowName: {1}; KeyId: {2}; CompanyCode: {3};", Instance, WorkflowName, KeyId, CompanyCode));
                 string Simple = string.Empty;
                 string Xml = string.Empty;
-                var output = new SYSPROHostLibrary.SYSPROOutput();
+                var output = new BELMEVELHostLibrary.BELMEVELOutput();
                 output.IsError = false;
                 output.Message = WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml);
                 return GetStream(Xml);
@@ -403,13 +403,13 @@ namespace WelreVia
             return CurrentActivityStatus(Instance, WorkflowName, KeyId, CompanyCode);
         }
 
-        public SYSPROHostLibrary.SYSPROOutput ResumeWorkflow(string Instance, string WorkflowName, string KeyId, string CompanyCode, string InstanceAction, string Operator)
+        public BELMEVELHostLibrary.BELMEVELOutput ResumeWorkflow(string Instance, string WorkflowName, string KeyId, string CompanyCode, string InstanceAction, string Operator)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("ResumeWorkflow - Instance: {0}; WorkflowName: {1}; CompanyCode: {2}; KeyId: {3}; InstanceAction: {4}; Operator: {5}", Instance, WorkflowName, CompanyCode, KeyId, InstanceAction, Operator));
 
-                SYSPROHostLibrary.SYSPROOutput output = new SYSPROHostLibrary.SYSPROOutput();
+                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
                 output.IsError = false;
 
                 return WorkflowServiceManager.Resume(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, InstanceAction, Operator);
@@ -425,12 +425,12 @@ namespace WelreVia
         /// Gets the version of the current SYSPRO Workflow Service
         /// </summary>
         /// <returns></returns>
-        public SYSPROHostLibrary.SYSPROOutput GetVersion()
+        public BELMEVELHostLibrary.BELMEVELOutput GetVersion()
         {
             try
             {
                 HostHelper.LogMessage("GetVersion");
-                return new SYSPROHostLibrary.SYSPROOutput { IsError = false, Message = Assembly.GetExecutingAssembly().GetName().Version.ToString() };
+                return new BELMEVELHostLibrary.BELMEVELOutput { IsError = false, Message = Assembly.GetExecutingAssembly().GetName().Version.ToString() };
             }
             catch (Exception ex)
             {
@@ -438,12 +438,12 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetWorkflowInstances(string Instance, string CompanyCode, string WorkflowName, string CurrentStatus)
+        public BELMEVELHostLibrary.BELMEVELOutput GetWorkflowInstances(string Instance, string CompanyCode, string WorkflowName, string CurrentStatus)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("GetWorkflowInstances - Instance: {0}; CompanyCode: {1}; WorkflowName: {2}; CurrentStatus: {3};", Instance, CompanyCode, WorkflowName, CurrentStatus));
-                SYSPROHostLibrary.SYSPROListOutput output = new SYSPROHostLibrary.SYSPROListOutput();
+                BELMEVELHostLibrary.BELMEVELListOutput output = new BELMEVELHostLibrary.BELMEVELListOutput();
                 output.ListOutput = WorkflowServiceManager.GetWorkflowInstances(Instance.ToUpper(), CompanyCode, WorkflowName, CurrentStatus);
                 return output;
             }
@@ -454,13 +454,13 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetWorkflowsOperations(string Instance, string CompanyCode)
+        public BELMEVELHostLibrary.BELMEVELOutput GetWorkflowsOperations(string Instance, string CompanyCode)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("GetWorkflowsOperations - Instance: {0}; CompanyCode: {1};", Instance, CompanyCode));
 
-                var output = new SYSPROHostLibrary.SYSPROOutput();
+                var output = new BELMEVELHostLibrary.BELMEVELOutput();
 
                 var doc = new System.Text.StringBuilder();
                 List<string> DescriptionList = null;
@@ -472,9 +472,9 @@ namespace WelreVia
                 {
                     doc.Append(string.Format("<Workflow WorkflowName=\"{0}\" Description=\"{1}\" Version=\"{2}\" Transactions=\"{3}\">", workflowname, DescriptionList[i], VersionList[i], TransactionList[i]));
                     var operations = WorkflowServiceManager.GetWorkflowVersionOperations(Instance.ToUpper(), workflowname, VersionList[i], CompanyCode);
-                    if (operations is SYSPROHostLibrary.SYSPROListOutput)
+                    if (operations is BELMEVELHostLibrary.BELMEVELListOutput)
                     {
-                        foreach (string operation in ((SYSPROHostLibrary.SYSPROListOutput)operations).ListOutput)
+                        foreach (string operation in ((BELMEVELHostLibrary.BELMEVELListOutput)operations).ListOutput)
                         {
                             doc.Append(string.Format("<Operation>{0}</Operation>", operation));
                         }
@@ -507,13 +507,13 @@ namespace WelreVia
         /// Gets the base address of the service for REST callers
         /// </summary>
         /// <returns></returns>
-        public SYSPROHostLibrary.SYSPROOutput GetRestBaseAddress()
+        public BELMEVELHostLibrary.BELMEVELOutput GetRestBaseAddress()
         {
             try
             {
                 HostHelper.LogMessage("GetRestBaseAddress");
 
-                SYSPROHostLibrary.SYSPROOutput output = new SYSPROHostLibrary.SYSPROOutput();
+                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
                 var ServiceBaseAddress = ConfigurationManager.AppSettings["servicebaseaddress"];
 
                 var ServiceRestPort = ConfigurationManager.AppSettings["servicerestport"];
@@ -546,12 +546,12 @@ namespace WelreVia
         /// Gets the SYSPRO Connection Settings.
         /// </summary>
         /// <returns></returns>
-        public SYSPROHostLibrary.SYSPROOutput GetSYSPROConnectionSettings()
+        public BELMEVELHostLibrary.BELMEVELOutput GetBELMEVELConnectionSettings()
         {
             try
             {
                 HostHelper.LogMessage("GetSYSPROConnectionSettings");
-                SYSPROHostLibrary.SYSPROOutput output = new SYSPROHostLibrary.SYSPROOutput();
+                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
                 var responseBuilder = new System.Text.StringBuilder();
                 responseBuilder.Append("<ConnectionSettings>");
                 responseBuilder.Append(string.Format("<{0}>{1}</{0}>", "impact", ConfigurationManager.AppSettings["impact"]));
@@ -597,12 +597,12 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput CallGC()
+        public BELMEVELHostLibrary.BELMEVELOutput CallGC()
         {
             try
             {
                 HostHelper.LogMessage("CallGC");
-                var output = new SYSPROHostLibrary.SYSPROOutput();
+                var output = new BELMEVELHostLibrary.BELMEVELOutput();
 
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
@@ -647,12 +647,12 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetWorkflowInstanceInCurrentActivity(string Instance, string CompanyCode, string WorkflowName, string CurrentActivity, string Status)
+        public BELMEVELHostLibrary.BELMEVELOutput GetWorkflowInstanceInCurrentActivity(string Instance, string CompanyCode, string WorkflowName, string CurrentActivity, string Status)
         {
             try
             {
                 HostHelper.LogMessage(string.Format("GetWorkflowInstanceInCurrentActivity - Instance: {0}; CompanyCode: {1}; WorkflowName: {2}; CurrentActivity: {3}; Status: {4};", Instance, CompanyCode, WorkflowName, CurrentActivity, Status));
-                SYSPROHostLibrary.SYSPROListOutput output = new SYSPROHostLibrary.SYSPROListOutput();
+                BELMEVELHostLibrary.BELMEVELListOutput output = new BELMEVELHostLibrary.BELMEVELListOutput();
                 output.ListOutput = WorkflowServiceManager.GetWorkflowInstanceInCurrentActivity(Instance.ToUpper(), CompanyCode, WorkflowName, CurrentActivity, Status);
                 return output;
             }
@@ -663,7 +663,7 @@ namespace WelreVia
             }
         }
 
-        public SYSPROHostLibrary.SYSPROOutput GetLatestTrackingDetailVariables(string Instance, string CompanyCode, string WorkflowName, string KeyId)
+        public BELMEVELHostLibrary.BELMEVELOutput GetLatestTrackingDetailVariables(string Instance, string CompanyCode, string WorkflowName, string KeyId)
         {
             try
             {
@@ -675,7 +675,7 @@ namespace WelreVia
                     responseBuilder.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", variable.Key, variable.Value);
                 }
                 responseBuilder.Append("</Variables>");
-                return new SYSPROHostLibrary.SYSPROOutput { IsError = false, Message = responseBuilder.ToString() };
+                return new BELMEVELHostLibrary.BELMEVELOutput { IsError = false, Message = responseBuilder.ToString() };
             }
             catch (Exception ex)
             {
@@ -717,14 +717,14 @@ namespace WelreVia
             }
         }
 
-        private Stream GetStream(SYSPROHostLibrary.SYSPROOutput InputObject, int RestAddressLevel)
+        private Stream GetStream(BELMEVELHostLibrary.BELMEVELOutput InputObject, int RestAddressLevel)
         {
             try
             {
                 HostHelper.LogMessage("GetStream - " + InputObject.Message);
-                if (InputObject is SYSPROHostLibrary.SYSPROListOutput)
+                if (InputObject is BELMEVELHostLibrary.BELMEVELListOutput)
                 {
-                    return ((SYSPROHostLibrary.SYSPROListOutput)InputObject).ToStream(RestAddressLevel);
+                    return ((BELMEVELHostLibrary.BELMEVELListOutput)InputObject).ToStream(RestAddressLevel);
                 }
                 else
                 {
@@ -856,9 +856,9 @@ namespace WelreVia
             return GetStream(this.GetVersion(), 0);
         }
 
-        Stream ISYSPROWorkflowServiceRest.GetSYSPROConnectionSettings()
+        Stream ISYSPROWorkflowServiceRest.GetBELMEVELConnectionSettings()
         {
-            return GetStream(this.GetSYSPROConnectionSettings(), 0);
+            return GetStream(this.GetBELMEVELConnectionSettings(), 0);
         }
 
         Stream ISYSPROWorkflowServiceRest.CallGC()
@@ -866,7 +866,7 @@ namespace WelreVia
             return GetStream(this.CallGC(), 0);
         }
 
-        Stream ISYSPROWorkflowServiceRest.GetSYSPROOutputXsl(string XslName)
+        Stream ISYSPROWorkflowServiceRest.GetBELMEVELOutputXsl(string XslName)
         {
             try
             {
@@ -874,40 +874,40 @@ namespace WelreVia
 
                 if (!ConfigurationManager.AppSettings.AllKeys.Contains("sysprooutputtransform"))
                 {
-                    XslPath = "Templates\\SYSPROOutputTransform.xsl";
+                    XslPath = "Templates\\BELMEVELOutputTransform.xsl";
                 }
                 else
                 {
                     XslPath = ConfigurationManager.AppSettings["sysprooutputtransform"];
                 }
 
-                if (XslName.ToUpper() == "SYSPROLISTOUTPUTTRANSFORM")
+                if (XslName.ToUpper() == "BELMEVELLISTOUTPUTTRANSFORM")
                 {
                     if (!ConfigurationManager.AppSettings.AllKeys.Contains("sysprolistoutputtransform"))
                     {
-                        XslPath = "Templates\\SYSPROListOutputTransform.xsl";
+                        XslPath = "Templates\\BELMEVELListOutputTransform.xsl";
                     }
                     else
                     {
                         XslPath = ConfigurationManager.AppSettings["sysprolistoutputtransform"];
                     }
                 }
-                else if (XslName.ToUpper() == "SYSPROTRACKINGTRANSFORM")
+                else if (XslName.ToUpper() == "BELMEVELTRACKINGTRANSFORM")
                 {
                     if (!ConfigurationManager.AppSettings.AllKeys.Contains("sysprotrackingtransform"))
                     {
-                        XslPath = "Templates\\SYSPROTrackingTransform.xsl";
+                        XslPath = "Templates\\BELMEVELTrackingTransform.xsl";
                     }
                     else
                     {
                         XslPath = ConfigurationManager.AppSettings["sysprotrackingtransform"];
                     }
                 }
-                else if (XslName.ToUpper() == "SYSPROINSTANCESTRANSFORM")
+                else if (XslName.ToUpper() == "BELMEVELINSTANCESTRANSFORM")
                 {
                     if (!ConfigurationManager.AppSettings.AllKeys.Contains("sysproinstancestransform"))
                     {
-                        XslPath = "Templates\\SYSPROInstancesTransform.xsl";
+                        XslPath = "Templates\\BELMEVELInstancesTransform.xsl";
                     }
                     else
                     {
@@ -918,7 +918,7 @@ namespace WelreVia
                 if (!File.Exists(fullXslPath))
                 {
                     var AssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    var AssemblyDirectoryName = AssemblyPath.Substring(0, AssemblyPath.LastIndexOf("\\") + 1);
+                    var AssemblyDirectoryName = AssemblyPath.Substring(0, AssemblyPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                     fullXslPath = AssemblyDirectoryName + XslPath;
                 }
                 if (File.Exists(fullXslPath))
@@ -948,7 +948,7 @@ namespace WelreVia
                 if (!File.Exists(XslPath))
                 {
                     var AssemblyPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                    var AssemblyDirectoryName = AssemblyPath.Substring(0, AssemblyPath.LastIndexOf("\\") + 1);
+                    var AssemblyDirectoryName = AssemblyPath.Substring(0, AssemblyPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                     XslPath = AssemblyDirectoryName + ConfigurationManager.AppSettings["sysprooutputtransform"];
                 }
 

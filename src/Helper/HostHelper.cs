@@ -28,6 +28,9 @@ namespace WelreVia.Helper
         public static string LogFileName = string.Empty;
         private const string Log = "SYSPROSWS";
         private const string Source = "BELMEVEL Workflow Services";
+        // The ERP operator the service logs on as.
+        public const string WorkflowOperator = "__SWS";
+        public const string WorkflowOperatorPass = "__SWS";
 
         
         /// <summary>
@@ -541,6 +544,16 @@ namespace WelreVia.Helper
             {
                 throw ex;
             }
+        }
+
+        public static void WriteEventLogMessage(string Message, EventLogEntryType EntryType)
+        {
+            WriteEventLogMessage(Message, EntryType, string.Empty, string.Empty);
+        }
+
+        public static void WriteEventLogMessage(string Message, EventLogEntryType EntryType, string Instance)
+        {
+            WriteEventLogMessage(Message, EntryType, Instance, string.Empty);
         }
 
         /// <summary>

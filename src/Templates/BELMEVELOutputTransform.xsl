@@ -1,0 +1,13 @@
+<?xml version="1.0" encoding="utf-8"?>
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:b="http://BELMEVELWorkflowServices">
+  <xsl:output method="html" />
+  <xsl:template match="/">
+    <html>
+      <body>
+        <h3>BELMEVEL Workflow Services</h3>
+        <p>Error: <xsl:value-of select="//b:IsError" /></p>
+        <pre><xsl:value-of select="//b:Message" /></pre>
+      </body>
+    </html>
+  </xsl:template>
+</xsl:stylesheet>
