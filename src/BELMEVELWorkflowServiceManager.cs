@@ -2378,6 +2378,7 @@ namespace WelreVia
                     throw ex;
                 }
                 WFServiceInfo.ContractName = ContractName;
+                StartWorkflowServiceDatabase(Instance, CompanyCode, WFServiceInfo.WorkflowName, WorkflowServiceStatus.Started, DateTime.Now, ContractName, WFServiceInfo.WorkflowVersion);
                 HostHelper.LogMessage(string.Format("Workflow '{0}' Version '{1}' started successfully.", WFServiceInfo.WorkflowName, WFServiceInfo.WorkflowVersion));
             }
             catch (Exception ex)

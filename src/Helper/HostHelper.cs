@@ -773,9 +773,10 @@ namespace WelreVia.Helper
         {
             try
             {
-                string AddedFilter = AddedFilterIn;
                 if (string.IsNullOrEmpty(AddedFilterIn))
                     return AddedFilterIn;
+                // The leading space bounds a column that starts the filter.
+                string AddedFilter = " " + AddedFilterIn;
 
                 // Process StartDate and EndDate first
                 AddedFilter = ProcessStartDateEndDate(AddedFilter, "StartDate", 0);
@@ -917,7 +918,7 @@ namespace WelreVia.Helper
                     RightOfLeftOperator = RightOfLeftOperator.Substring(rightoperatorindex, OperatorToProcess.Length)
                         .Replace(OperatorToProcess, ReplaceWith) + RightOfLeftOperator.Substring(rightoperatorindex + OperatorToProcess.Length);
                     // Look for <space> or ( from the end of left of operator
-                    for (int posspace = LeftOfOperator.Length - 1; posspace != 0; posspace--)
+                    for (int posspace = LeftOfOperator.Length - 1; posspace >= 0; posspace--)
                     {
                         if (LeftOfOperator.Substring(posspace, 1) == " " || LeftOfOperator.Substring(posspace, 1) == "(")
                         {

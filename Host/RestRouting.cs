@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Configuration;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.ServiceModel.Web;
+
+namespace WelreViaHost
+{
+    /// <summary>
+    /// The webHttp behavior with the routing the REST contract relies on: a literal path segment
+    /// outranks a variable in the same position. Mono's selector takes the first template that
+    /// matches, so the operations are put in that order before the selector is built. Mono also
+    /// unescapes a query string before it splits it at '&amp;' and '=', which cuts a value such as
+    /// a filter "Amount = '150'"; string query variables are bound again from the raw query.
+    /// </summary>
+    public class RestRoutingBehavior : WebHttpBehavior
+    {
+        public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+        {
+            OperationDescription[] Operations = endpoint.Contract.Operations.OrderByDescending(LiteralSegments).ToArray();
+            endpoint.Contract.Operations.Clear();
+            foreach (OperationDescription Operation in Operations)
+            {
+                endpoint.Contract.Operations.Add(Operation);
+            }
+            base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
+        }
+
+        protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
+        {
+            return new QueryFormatter(base.GetRequestDispatchFormatter(operationDescription, endpoint), operationDescription);
+        }
+
+        private static string Template(OperationDescription Operation)
+        {
+            WebGetAttribute Get = Operation.Behaviors.Find<WebGetAttribute>();
+            return Get == null || Get.UriTemplate == null ? string.Empty : Get.UriTemplate;
+        }
+
+        private static int LiteralSegments(OperationDescription Operation)
+        {
+            return Template(Operation).Split('?')[0].Split('/').Count(Segment => Segment.Length > 0 && !Segment.Contains("{"));
+        }
+
+        private class QueryFormatter : IDispatchMessageFormatter
+        {
+            private readonly IDispatchMessageFormatter Formatter;
+            private readonly Dictionary<string, int> QueryParameters = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+
+            public QueryFormatter(IDispatchMessageFormatter Formatter, OperationDescription Operation)
+            {
+                this.Formatter = Formatter;
+                string[] Parts = Template(Operation).Split('?');
+                foreach (string Pair in Parts.Length > 1 ? Parts[1].Split('&') : new string[0])
+                {
+                    string Variable = Pair.Substring(Pair.IndexOf('=') + 1).Trim('{', '}');
+                    MessagePartDescription Part = Operation.Messages[0].Body.Parts.FirstOrDefault(
+                        p => p.Type == typeof(string) && string.Equals(p.Name, Variable, StringComparison.OrdinalIgnoreCase));
+                    if (Part != null)
+                    {
+                        QueryParameters[Pair.Substring(0, Pair.IndexOf('='))] = Part.Index;
+                    }
+                }
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                Formatter.DeserializeRequest(message, parameters);
+                foreach (string Pair in message.Headers.To.Query.TrimStart('?').Split('&').Where(p => p.Contains("=")))
+                {
+                    int Index;
+                    if (QueryParameters.TryGetValue(Uri.UnescapeDataString(Pair.Substring(0, Pair.IndexOf('='))), out Index))
+                    {
+                        parameters[Index] = Uri.UnescapeDataString(Pair.Substring(Pair.IndexOf('=') + 1));
+                    }
+                }
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return Formatter.SerializeReply(messageVersion, parameters, result);
+            }
+        }
+    }
+
+    public class RestRoutingElement : BehaviorExtensionElement
+    {
+        public override Type BehaviorType
+        {
+            get { return typeof(RestRoutingBehavior); }
+        }
+
+        protected override object CreateBehavior()
+        {
+            return new RestRoutingBehavior();
+        }
+    }
+}
