@@ -731,10 +731,10 @@ namespace WelreVia
                         string KeyId = (SecurityCacheDoc.SelectSingleNode("//Variables/KeyId")).InnerText;
                         string BaseFolder = HostHelper.BELMEVELInstances[Instance][CompanyCode].DeploymentPath + WorkflowName + "\\" + GetCurrentWorkflowHeaderVersion(HostHelper.BELMEVELInstances[Instance][CompanyCode].ConnectionString, WorkflowName, KeyId) + "\\";
                         //check if the file exists first, just to make sure.
-                        if (System.IO.File.Exists(BaseFolder + "SL" + OperationName + ".sll") && System.IO.File.Exists(BaseFolder + WorkflowName + "_config.xml")) 
+                        if (System.IO.File.Exists(BaseFolder + "SL" + OperationName + ".sll") && System.IO.File.Exists(BaseFolder + WorkflowName + "_Config.xml")) 
                         {
                             XmlDocument Doc = new XmlDocument();
-                            Doc.Load(BaseFolder + WorkflowName + "_config.xml");
+                            Doc.Load(BaseFolder + WorkflowName + "_Config.xml");
                             {
                                 //check if the operation name is actually listed in the current workflow's version config file.
                                 XmlNode SecurityLinkage = Doc.SelectSingleNode(string.Format("//SecurityLinkages[SecurityLinkage='{0}']", OperationName));

@@ -1,0 +1,188 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
+using System.Xml.Linq;
+using WelreVia.Helper;
+using Xunit;
+using static WelreVia.Tests.HostFixture;
+
+namespace WelreVia.Tests
+{
+    /// <summary>Jobs 12, 13, 15-18, 20, 22, 23 and 25 on the sample workflow Order of the ERP stand-in.</summary>
+    [Collection("Host")]
+    public class WorkflowTests
+    {
+        private const string Deployed = "/tmp/WelreVia/Deploy/Company_EDU/Order/";
+
+        public WorkflowTests()
+        {
+            Db.Reset();
+            Assert.Equal("WorkflowName 'Order' has successfully been created and started.", GetMessage(Deploy("000001")));
+        }
+
+        private static string Deploy(string Version)
+        {
+            return "DEMO/EDU/CreateNewWorkflow?WorkflowName=Order&Version=" + Version + "&WorkflowType=C";
+        }
+
+        private static string Send(string Operation, string Variables)
+        {
+            return "DEMO/EDU/Order/" + Operation + "?WaitReply=true&Parameters=" + Uri.EscapeDataString("<Variables>" + Variables + "</Variables>");
+        }
+
+        private static string[] Hosted
+        {
+            get { return HostHelper.BELMEVELInstances["DEMO"]["EDU"].HostedWorkflows.Keys.OrderBy(k => k).ToArray(); }
+        }
+
+        private static string[] List(string Route)
+        {
+            return XDocument.Parse(GetText(Route)).Root.Element(Ns + "ListOutput").Elements().Select(e => e.Value).ToArray();
+        }
+
+        private static string Summary(string Sql)
+        {
+            return new BELMEVELEncryption().DecryptString((string)Db.Scalar(Sql, Encoding.UTF8.GetBytes("Order")));
+        }
+
+        [Fact]
+        public void CreateNewWorkflowDeploysStartsAndRecordsTheVersion()
+        {
+            Assert.True(File.Exists(Deployed + "000001/Order.xaml"));
+            Assert.True(File.Exists(Deployed + "000001/OrderRules.xml"));
+            Assert.Equal(new[] { "Order-000001" }, Hosted);
+            Assert.Equal(100, Db.Scalar("SELECT Status FROM WorkflowMaster WHERE WorkflowName = 'Order'"));
+            Assert.Equal("IOrder", Db.Scalar("SELECT DefaultContract FROM WorkflowMaster WHERE WorkflowName = 'Order'"));
+            Assert.Equal("Order/0/0/0", Summary("SELECT PersistData FROM WorkflowPersistanceSummary WHERE PersistIndex = @p0"));
+            Assert.Equal(0, Db.Scalar("SELECT PersistIncrement FROM WorkflowPersistanceSummary WHERE PersistIndex = @p0", Encoding.UTF8.GetBytes("Order")));
+        }
+
+        [Fact]
+        public void RedeployingADeployedVersionReplacesIt()
+        {
+            Assert.Equal("WorkflowName 'Order' has successfully been created and started.", GetMessage(Deploy("000001")));
+            Assert.Equal(new[] { "Order-000001" }, Hosted);
+            Assert.Equal(0L, Db.Scalar("SELECT COUNT(*) FROM OldWorkflowVersions"));
+            Assert.Equal(1, Db.Scalar("SELECT PersistIncrement FROM WorkflowPersistanceSummary WHERE PersistIndex = @p0", Encoding.UTF8.GetBytes("Order")));
+            Assert.Equal(new[] { "Submit", "Approve" }, List("DEMO/EDU/Order/GetWorkflowOperations"));
+        }
+
+        [Fact]
+        public void StartAllWorkflowsStartsTheCurrentAndTheOldVersion()
+        {
+            string Erp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ErpData/DEMO/Customized/Company_EDU/Workflows/Order/");
+            Directory.CreateDirectory(Erp + "000002");
+            foreach (string File in Directory.GetFiles(Erp + "000001"))
+            {
+                System.IO.File.WriteAllText(Path.Combine(Erp + "000002", Path.GetFileName(File)), System.IO.File.ReadAllText(File).Replace("000001", "000002"));
+            }
+            GetMessage(Deploy("000002"));
+            Assert.Equal("000001", Db.Scalar("SELECT Version FROM OldWorkflowVersions WHERE WorkflowName = 'Order'"));
+            Assert.Equal("Workflows stopped successfully", GetMessage("DEMO/StopAllWorkflows"));
+            Assert.Empty(Hosted);
+            Assert.Equal("All workflows have successfully been started.", GetMessage("DEMO/StartAllWorkflows"));
+            Assert.Equal(new[] { "Order-000001", "Order-000002" }, Hosted);
+        }
+
+        [Fact]
+        public void SafeModeSkipsAVersionThatMayHaveFailed()
+        {
+            GetMessage("DEMO/StopAllWorkflows");
+            Db.Scalar("UPDATE WorkflowMaster SET Status = 102");
+            GetMessage("DEMO/StartAllWorkflows");
+            Assert.Empty(Hosted);
+            Assert.Equal(103, Db.Scalar("SELECT Status FROM WorkflowMaster"));
+        }
+
+        [Fact]
+        public void GetWorkflowsOperationsListsWorkflowsWithOperationsAndTransactions()
+        {
+            GetMessage(Send("Submit", "<BELMEVELOperator>ADMIN</BELMEVELOperator>"));
+            XElement Workflow = XElement.Parse(GetMessage("DEMO/EDU/GetWorkflowsOperations")).Element("Workflow");
+            Assert.Equal("Sales order approval", Workflow.Attribute("Description").Value);
+            Assert.Equal("1", Workflow.Attribute("Transactions").Value);
+            Assert.Equal(new[] { "Submit", "Approve" }, Workflow.Elements("Operation").Select(o => o.Value));
+        }
+
+        [Fact]
+        public void OperationsAndParametersComeFromTheReceives()
+        {
+            Assert.Equal(new[] { "Submit", "Approve" }, List("DEMO/EDU/Order/GetWorkflowOperations"));
+            Assert.Equal(new[] { "KeyId", "Approver" }, List("DEMO/EDU/Order/Approve/GetParameters"));
+            Assert.Equal("The Operation 'Missing' does not exist in the workflow 'Order'.", GetMessage("DEMO/EDU/Order/Missing/GetParameters", true));
+            Assert.StartsWith("The workflow 'Other' for company 'EDU' does not exist", GetMessage("DEMO/EDU/Other/GetWorkflowOperations", true));
+        }
+
+        [Fact]
+        public void SendMessageReachesTheWorkflowAndCountsTheReceive()
+        {
+            string Variables = "<BELMEVELOperator>ADMIN</BELMEVELOperator><OrderNo>7</OrderNo>";
+            Assert.Equal("<Variables>" + Variables + "</Variables>", GetMessage(Send("Submit", Variables)));
+            Assert.Equal("Order/0/0/1", Summary("SELECT PersistSummary FROM WorkflowInstancesSummary WHERE PersistIndex = @p0"));
+            Assert.Equal("No Output result found in send workflow", GetMessage(Send("Submit", Variables).Replace("WaitReply=true", "WaitReply=false")));
+            Assert.Equal("The operation 'Ship' is not received by this endpoint.", GetMessage(Send("Ship", Variables), true));
+        }
+
+        [Fact]
+        public void SendMessageRefusesAnOperatorTheSecurityListDoesNotAllowUnlessOverridden()
+        {
+            Assert.Equal("Unauthorized access to operation 'Submit' in workflow 'Order' by operator 'CLERK'.", GetMessage(Send("Submit", "<BELMEVELOperator>CLERK</BELMEVELOperator>"), true));
+            GetMessage(Send("Submit", "<BELMEVELOperator>CLERK</BELMEVELOperator><ADMINOVERRIDE>YOUR_ADMIN_OVERRIDE_KEY</ADMINOVERRIDE>"));
+        }
+
+        [Fact]
+        public void SendMessageIsAllowedThroughTheLinkageFileOfTheInstanceVersion()
+        {
+            Guid Header = Guid.NewGuid();
+            Db.AddInstance("K1", 1, DateTime.Now, "Submit:202");
+            using (FileStream Linkage = File.Create(Deployed + "000001/SLApprove.sll"))
+            {
+                new BinaryFormatter().Serialize(Linkage, new Dictionary<string, Guid> { { "K1", Header } });
+            }
+            string Variables = "<BELMEVELOperator>CLERK</BELMEVELOperator><KeyId>K1</KeyId><SYSPROESL>{0}</SYSPROESL>";
+            GetMessage(Send("Approve", string.Format(Variables, Header)));
+            GetMessage(Send("Approve", string.Format(Variables, Guid.NewGuid())), true);
+        }
+
+        [Fact]
+        public void StopWorkflowStopsOneVersion()
+        {
+            Assert.Equal("Workflow 'Order' Version '000001' was stopped successfully", GetMessage("DEMO/EDU/Order/000001/StopWorkflow"));
+            Assert.Empty(Hosted);
+            Assert.False(Directory.Exists(Deployed + "000001"));
+            Assert.Equal(101, Db.Scalar("SELECT Status FROM WorkflowMaster"));
+            Assert.Equal("A started instance of workflow 'Order', '000001' does not exist and therefore could not be stopped", GetMessage("DEMO/EDU/Order/000001/StopWorkflow", true));
+        }
+
+        [Fact]
+        public void StopAllWorkflowsStopsEveryVersion()
+        {
+            Assert.Equal("Workflows stopped successfully", GetMessage("DEMO/StopAllWorkflows"));
+            Assert.Empty(Hosted);
+            Assert.Equal(101, Db.Scalar("SELECT Status FROM WorkflowMaster"));
+        }
+
+        [Fact]
+        public void RemoveAllWorkflowsClearsTheCompany()
+        {
+            Assert.Equal("All workflows for company 'EDU' has successfully been removed.", GetMessage("DEMO/EDU/RemoveAllWorkflows"));
+            Assert.Empty(Hosted);
+            Assert.Empty(List("DEMO/EDU/GetAllWorkflows"));
+        }
+
+        [Fact]
+        public void ResumeAndTerminateActOnTheInstance()
+        {
+            Db.AddInstance("K1", 3, DateTime.Now, "Submit:204");
+            Assert.Equal("Workflow 'Order' instance with KeyId 'K1' was resumed.", GetMessage("DEMO/EDU/Order/K1/CallAction/RESUME?Operator=ADMIN"));
+            Assert.Equal(1, Db.Scalar("SELECT Status FROM TrackingHeader WHERE KeyId = 'K1'"));
+            Assert.Equal("Workflow 'Order' instance with KeyId 'K1' was terminated.", GetMessage("DEMO/EDU/Order/CallAction/TERMINATE?KeyId=K1&Operator=ADMIN"));
+            Assert.Equal("ADMIN", Db.Scalar("SELECT Operator FROM TrackingHeader WHERE KeyId = 'K1' AND Status = 4"));
+            Assert.Equal("The action 'PAUSE' is not supported.", GetMessage("DEMO/EDU/Order/K1/CallAction/PAUSE?Operator=ADMIN", true));
+            Assert.Contains("was not found", GetMessage("DEMO/EDU/Order/K9/CallAction/RESUME?Operator=ADMIN", true));
+        }
+    }
+}
