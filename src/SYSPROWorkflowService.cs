@@ -801,7 +801,7 @@ namespace WelreVia
             return GetStream(this.ValidateDirectoryExists(FullDirectoryPath, CreateFolder), 0);
         }
 
-        Stream ISYSPROWorkflowServiceRest.SendTemplatedEmail(string ToAddresses, string FromAddress, string SmtpHost, string SmtpPort, string Instance, string MessageType, string CompanyCode, string Username, string Password, string SSLEnabled)
+        Stream ISYSPROWorkflowServiceRest.SendTemplatedEmail(string ToAddresses, string FromAddress, string SmtpHost, string SmtpPort, string Instance, string MessageType, string Username, string Password, string CompanyCode, string SSLEnabled)
         {
             return GetStream(this.SendTemplatedEmail(ToAddresses, FromAddress, SmtpHost, SmtpPort, Instance, MessageType, CompanyCode, Username, Password, SSLEnabled), 2);
         }
