@@ -25,6 +25,16 @@ namespace WelreVia.Tests
         }
 
         [Fact]
+        public void TheSoapEndpointAnswersTheSameService()
+        {
+            using (System.ServiceModel.ChannelFactory<ISYSPROWorkflowService> Factory = new System.ServiceModel.ChannelFactory<ISYSPROWorkflowService>(
+                new System.ServiceModel.BasicHttpBinding(), "http://localhost:8744/WelreVia/Soap/"))
+            {
+                Assert.Equal(GetMessage("GetVersion"), Factory.CreateChannel().GetVersion().Message);
+            }
+        }
+
+        [Fact]
         public void GetRestBaseAddressPutsTheRestPortIntoTheServiceAddress()
         {
             Assert.Equal("http://localhost:8744/WelreVia/Rest/", GetMessage("GetRestBaseAddress"));
