@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Mono.Data.Sqlite;
 using System.ServiceModel;
@@ -51,6 +52,12 @@ namespace WelreVia.Tests
             string Message = Doc.Root.Element(Ns + "Message").Value;
             Assert.True(IsError.ToString().ToLower() == Doc.Root.Element(Ns + "IsError").Value, Route + ": " + Message);
             return Message;
+        }
+
+        /// <summary>The ListOutput of a BELMEVELListOutput answer.</summary>
+        public static string[] List(string Route)
+        {
+            return XDocument.Parse(GetText(Route)).Root.Element(Ns + "ListOutput").Elements().Select(e => e.Value).ToArray();
         }
 
         public void Dispose()

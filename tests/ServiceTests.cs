@@ -86,8 +86,7 @@ namespace WelreVia.Tests
         [Fact]
         public void GetAvailableInstancesListsLoadedInstances()
         {
-            XDocument Doc = XDocument.Parse(GetText("GetAvailableInstances"));
-            Assert.Contains("DEMO", Doc.Root.Element(Ns + "ListOutput").Elements().Select(e => e.Value));
+            Assert.Contains("DEMO", List("GetAvailableInstances"));
         }
 
         [Fact]

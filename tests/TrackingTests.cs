@@ -19,11 +19,6 @@ namespace WelreVia.Tests
             Db.AddInstance("K2", 2, new DateTime(2026, 12, 13, 9, 0, 0), "Receive Order:202", "Amount=70", "BELMEVELOperator=CLERK", "Ship:204");
         }
 
-        private static string[] List(string Route)
-        {
-            return XDocument.Parse(GetText(Route)).Root.Element(Ns + "ListOutput").Elements().Select(e => e.Value).ToArray();
-        }
-
         [Fact]
         public void GetAllWorkflowsListsTheDeployedWorkflows()
         {

@@ -38,11 +38,6 @@ namespace WelreVia.Tests
             get { return HostHelper.BELMEVELInstances["DEMO"]["EDU"].HostedWorkflows.Keys.OrderBy(k => k).ToArray(); }
         }
 
-        private static string[] List(string Route)
-        {
-            return XDocument.Parse(GetText(Route)).Root.Element(Ns + "ListOutput").Elements().Select(e => e.Value).ToArray();
-        }
-
         private static string Summary(string Sql)
         {
             return new BELMEVELEncryption().DecryptString((string)Db.Scalar(Sql, Encoding.UTF8.GetBytes("Order")));
