@@ -14,8 +14,6 @@ namespace System.Activities
 {
     public class Activity
     {
-        public string DisplayName { get; set; }
-
         protected internal Func<Activity> Implementation { get; set; }
 
         internal Collection<Activity> Children { get; } = new Collection<Activity>();
@@ -141,20 +139,18 @@ namespace System.Activities.XamlIntegration
 
         private static Activity Build(XElement element)
         {
-            Activity activity;
             if (element.Name.LocalName == "Receive")
             {
                 XElement parameters = element.Descendants().FirstOrDefault(e => e.Name.LocalName == "ReceiveParametersContent");
-                activity = new Receive
+                return new Receive
                 {
                     OperationName = (string)element.Attribute("OperationName"),
                     ServiceContractName = XName.Get((string)element.Attribute("ServiceContractName")),
                     Content = parameters == null ? null : new ReceiveParametersContent(parameters.Elements().Select(
                         e => (string)e.Attributes().First(a => a.Name.LocalName == "Key")).ToDictionary(k => k, k => (OutArgument)new OutArgument<object>()))
                 };
-                return activity;
             }
-            activity = new Activity { DisplayName = (string)element.Attribute("DisplayName") ?? element.Name.LocalName };
+            Activity activity = new Activity();
             foreach (XElement child in element.Elements())
             {
                 if (child.Name.LocalName.Contains("."))

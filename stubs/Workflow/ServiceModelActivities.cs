@@ -122,14 +122,13 @@ namespace System.ServiceModel.Activities
 
     public class WorkflowServiceHost
     {
-        private readonly Activity workflow;
         private readonly Dictionary<string, XName> endpoints = new Dictionary<string, XName>();
         private readonly List<System.Runtime.Remoting.Channels.IChannel> channels = new List<System.Runtime.Remoting.Channels.IChannel>();
         private readonly List<PipeEndpoint> listeners = new List<PipeEndpoint>();
 
         public WorkflowServiceHost(Activity activity, params Uri[] baseAddresses)
         {
-            workflow = activity;
+            Workflow = activity;
             Description = new ServiceDescription();
             State = CommunicationState.Created;
         }
@@ -200,10 +199,7 @@ namespace System.ServiceModel.Activities
             return error;
         }
 
-        internal Activity Workflow
-        {
-            get { return workflow; }
-        }
+        internal Activity Workflow { get; private set; }
     }
 
     /// <summary>One endpoint of a hosted workflow, reached over IPC by its net.pipe address.</summary>
