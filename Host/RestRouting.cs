@@ -15,6 +15,8 @@ namespace WelreViaHost
     /// matches, so the operations are put in that order before the selector is built. Mono also
     /// unescapes a query string before it splits it at '&amp;' and '=', which cuts a value such as
     /// a filter "Amount = '150'"; string query variables are bound again from the raw query.
+    /// Mono's UriTemplate never matches the compound "{XslName}.xsl", so a GET of "name.xsl" at
+    /// the root that no template matched goes to that operation, with XslName bound here.
     /// </summary>
     public class RestRoutingBehavior : WebHttpBehavior
     {
@@ -31,7 +33,62 @@ namespace WelreViaHost
 
         protected override IDispatchMessageFormatter GetRequestDispatchFormatter(OperationDescription operationDescription, ServiceEndpoint endpoint)
         {
-            return new QueryFormatter(base.GetRequestDispatchFormatter(operationDescription, endpoint), operationDescription);
+            IDispatchMessageFormatter Formatter = base.GetRequestDispatchFormatter(operationDescription, endpoint);
+            if (operationDescription.Name == XslOperation)
+            {
+                return new XslFormatter(Formatter);
+            }
+            return new QueryFormatter(Formatter, operationDescription);
+        }
+
+        protected override WebHttpDispatchOperationSelector GetOperationSelector(ServiceEndpoint endpoint)
+        {
+            return new XslSelector(endpoint);
+        }
+
+        private const string XslOperation = nameof(WelreVia.ISYSPROWorkflowServiceRest.GetBELMEVELOutputXsl);
+
+        private class XslSelector : WebHttpDispatchOperationSelector
+        {
+            private readonly string RootPath;
+
+            public XslSelector(ServiceEndpoint Endpoint) : base(Endpoint)
+            {
+                RootPath = Endpoint.Address.Uri.AbsolutePath.TrimEnd('/') + "/";
+            }
+
+            protected override string SelectOperation(ref Message message, out bool uriMatched)
+            {
+                string Operation = base.SelectOperation(ref message, out uriMatched);
+                string Path = message.Headers.To.AbsolutePath;
+                if (!uriMatched && Path.StartsWith(RootPath) && Path.EndsWith(".xsl") && Path.IndexOf('/', RootPath.Length) < 0)
+                {
+                    uriMatched = true;
+                    return XslOperation;
+                }
+                return Operation;
+            }
+        }
+
+        private class XslFormatter : IDispatchMessageFormatter
+        {
+            private readonly IDispatchMessageFormatter Formatter;
+
+            public XslFormatter(IDispatchMessageFormatter Formatter)
+            {
+                this.Formatter = Formatter;
+            }
+
+            public void DeserializeRequest(Message message, object[] parameters)
+            {
+                string Segment = Uri.UnescapeDataString(message.Headers.To.Segments.Last());
+                parameters[0] = Segment.Substring(0, Segment.Length - ".xsl".Length);
+            }
+
+            public Message SerializeReply(MessageVersion messageVersion, object[] parameters, object result)
+            {
+                return Formatter.SerializeReply(messageVersion, parameters, result);
+            }
         }
 
         private static string Template(OperationDescription Operation)

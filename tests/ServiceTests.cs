@@ -92,15 +92,9 @@ namespace WelreVia.Tests
         [Fact]
         public void GetOutputXslServesTheNamedStylesheet()
         {
-            ISYSPROWorkflowServiceRest Rest = new SYSPROWorkflowService();
-            using (StreamReader Reader = new StreamReader(Rest.GetBELMEVELOutputXsl("BELMEVELListOutputTransform")))
-            {
-                Assert.Contains("b:ListOutput", Reader.ReadToEnd());
-            }
-            using (StreamReader Reader = new StreamReader(Rest.GetBELMEVELOutputXsl("Unknown")))
-            {
-                Assert.Contains("b:Message", Reader.ReadToEnd());
-            }
+            string Templates = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
+            Assert.Equal(File.ReadAllText(Path.Combine(Templates, "BELMEVELListOutputTransform.xsl")), GetText("BELMEVELListOutputTransform.xsl"));
+            Assert.Equal(File.ReadAllText(Path.Combine(Templates, "BELMEVELOutputTransform.xsl")), GetText("Unknown.xsl"));
         }
 
         [Fact]

@@ -112,6 +112,7 @@ namespace WelreVia.Tests
             Assert.Equal("  Coalesce (Amount,'')  = '1' AND  (Coalesce (Name,'')  NOT LIKE 'a%')",
                 HostHelper.ProcessFilter("Amount = '1' AND (Name NOT LIKE 'a%')"));
             Assert.Equal(" CAST(FLOOR(CAST(COALESCE(EndDate, '') AS FLOAT)) AS DATETIME) != '2026-12-13'", HostHelper.ProcessFilter("EndDate!='2026-12-13'"));
+            Assert.Equal(" = '10'", HostHelper.ProcessFilter("= '10'"));
             Assert.Null(HostHelper.ProcessFilter(null));
         }
     }

@@ -901,7 +901,8 @@ namespace WelreVia.Helper
         /// <summary>
         /// Example: "A AND Status = 'x'" with " =" gives left "A AND Status" and right "^^ 'x'".
         /// The scan finds the space before Status and builds " Coalesce (Status,'')". The result is
-        /// "A AND  Coalesce (Status,'') ^^ 'x'". An operator at index 0 is left alone.
+        /// "A AND  Coalesce (Status,'') ^^ 'x'". An operator with no column before it is parked
+        /// unrewritten, and the filter goes to the database as it is written.
         /// </summary>
         private static string ProcessOperator(string AddedFilter, string OperatorToProcess, string ReplaceWith)
         {
@@ -934,10 +935,11 @@ namespace WelreVia.Helper
                         // front of Coalesce.
                         TempLeftOfOperator = TempLeftOfOperator.Insert(1, "Coalesce (");
                         TempLeftOfOperator += ",'')";
-                        AddedFilter = LeftOfOperator + " " + TempLeftOfOperator + " " + RightOfLeftOperator;
+                        return LeftOfOperator + " " + TempLeftOfOperator + " " + RightOfLeftOperator;
                     }
                 }
-                return AddedFilter;
+                // No column stands before the operator: it is only parked, so the caller's loop ends.
+                return index < 0 ? AddedFilter : AddedFilter.Remove(index, OperatorToProcess.Length).Insert(index, ReplaceWith);
             }
             catch (Exception ex)
             {
