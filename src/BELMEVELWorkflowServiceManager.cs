@@ -11,8 +11,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security;
 using System.ServiceModel;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 
 namespace WelreVia
@@ -50,7 +52,7 @@ namespace WelreVia
                 {
                     //check if we have this workflow and version. Unload it if so.
                     HostHelper.LogMessage("Version is already deployed. Try retire and redeploy.");
-                    HostHelper.WriteEventLogMessage(string.Format("The Version '{0}' of the Workflow '{1}' is already deployed and will therefore be removed and redeployed.", WorkflowName, Version), EventLogEntryType.Warning, Instance, CompanyCode);
+                    HostHelper.WriteEventLogMessage(string.Format("The Version '{0}' of the Workflow '{1}' is already deployed and will therefore be removed and redeployed.", Version, WorkflowName), EventLogEntryType.Warning, Instance, CompanyCode);
                     RemotingObject RemotingObj = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName + "-" + Version];
                     dynamic Handle = RemotingObj.handle.Unwrap();
                     HostHelper.LogMessage("Old version unwrapped, Checking for faults.");
@@ -297,6 +299,8 @@ namespace WelreVia
                         dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[RemotingObjectIndex].handle.Unwrap();
                         // Tell the IRemoteWorkflowService to close itself completely
                         RemoteWFHandle.Close();
+                        RemoteWFHandle.Dispose();
+                        AppDomain.Unload(HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[RemotingObjectIndex].ObjectDomain);
                         try
                         {
                             Directory.Delete(HostHelper.BELMEVELInstances[Instance][CompanyCode].DeploymentPath, true); //force delete.
@@ -309,6 +313,14 @@ namespace WelreVia
                     }
                 }
                 RemoveWorkflowsFromDatabase(Instance, CompanyCode);
+                //the old versions left hosted are closed and unloaded too.
+                foreach (RemotingObject OldVersion in HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.Values)
+                {
+                    dynamic OldVersionHandle = OldVersion.handle.Unwrap();
+                    OldVersionHandle.Close();
+                    OldVersionHandle.Dispose();
+                    AppDomain.Unload(OldVersion.ObjectDomain);
+                }
                 //remove all from local DB too.
                 HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows = new Dictionary<string, RemotingObject>();
                 return new BELMEVELOutput()
@@ -461,7 +473,7 @@ namespace WelreVia
                                 foreach (RemotingObject Obj in HostHelper.BELMEVELInstances[Instance][CompanyId].HostedWorkflows.Values)
                                 {
                                     dynamic Handle = Obj.handle.Unwrap();
-                                    Handle.SetupValues(HostHelper.BELMEVELInstances[Instance][CompanyId].ToString(), Instance, CompanyCode);
+                                    Handle.SetupValues(HostHelper.BELMEVELInstances[Instance][CompanyId].ToString(), Instance, CompanyId);
                                     Exception ex = Handle.GetExceptionThrown();
                                     if (ex != null)
                                     {
@@ -619,17 +631,18 @@ namespace WelreVia
                 
                 if (InputXml.Contains("&") || InputXml.Contains("'") || InputXml.Contains("\""))
                 {
+                    // Only a bare '&' and the quotes in element text are escaped: markup and references stay.
                     if (InputXml.Contains("&"))
                     {
-                        InputXml = InputXml.Replace("&", "&amp;");
+                        InputXml = Regex.Replace(InputXml, "&(?!(?:amp|lt|gt|quot|apos|#[0-9]+|#x[0-9a-fA-F]+);)", "&amp;");
                     }
                     if (InputXml.Contains("'"))
                     {
-                        InputXml = InputXml.Replace("'", "&apos;");
+                        InputXml = Regex.Replace(InputXml, "'(?=[^<>]*<)", "&apos;");
                     }
                     if (InputXml.Contains("\""))
                     {
-                        InputXml = InputXml.Replace("\"", "&quot;");
+                        InputXml = Regex.Replace(InputXml, "\"(?=[^<>]*<)", "&quot;");
                     }
                 }
                 /*We could just pass an array with the variable name / value, but we need to respect old logic so that BELMEVEL ERP/Ecommerce links still work. (This was affecting multiple versions of our products).
@@ -674,18 +687,18 @@ namespace WelreVia
                 {
                     var Query = new StringBuilder();
                     Query.Append("<Query><Key>");
-                    Query.Append(string.Format("<Workflow>{0}</Workflow>", WorkflowName));
+                    Query.Append(string.Format("<Workflow>{0}</Workflow>", SecurityElement.Escape(WorkflowName)));
                     Query.Append(string.Format("<CompanyId><![CDATA[{0}]]></CompanyId>", CompanyCode));
-                    Query.Append(string.Format("<Operation>{0}</Operation>", OperationName));
+                    Query.Append(string.Format("<Operation>{0}</Operation>", SecurityElement.Escape(OperationName)));
                     if (IsBelmevelQuery)
                     {
-                        Query.Append(string.Format("<Operator>{0}</Operator>", OperatorNo));
-                        Query.Append(string.Format("<RoleId>{0}</RoleId>", RoleId));
+                        Query.Append(string.Format("<Operator>{0}</Operator>", SecurityElement.Escape(OperatorNo)));
+                        Query.Append(string.Format("<RoleId>{0}</RoleId>", SecurityElement.Escape(RoleId)));
                         Query.Append("<SecType>SO</SecType>");
                     }
                     else if (!string.IsNullOrEmpty(EnetGuid))
                     {
-                        Query.Append(string.Format("<enetGuid>{0}</enetGuid>", EnetGuid));
+                        Query.Append(string.Format("<enetGuid>{0}</enetGuid>", SecurityElement.Escape(EnetGuid)));
                         Query.Append("<SecType>SE</SecType>");
                     }
                     else if (!string.IsNullOrEmpty(OperatorNo))
@@ -703,9 +716,15 @@ namespace WelreVia
                     HostHelper.LogMessage("SendMessage Checking Security...");
                     string SecurityResult;
                     GlobalInstance SecurityCheck = new GlobalInstance(Instance, Product, Token);
-                    SecurityCheck.SetOperatorDetails(HostHelper.WorkflowOperator, HostHelper.WorkflowOperatorPass, string.Empty, CompanyCode, string.Empty);
-                    SecurityResult = SecurityCheck.Query("SWSQSC", Query.ToString());
-                    SecurityCheck.Dispose();
+                    try
+                    {
+                        SecurityCheck.SetOperatorDetails(HostHelper.WorkflowOperator, HostHelper.WorkflowOperatorPass, string.Empty, CompanyCode, string.Empty);
+                        SecurityResult = SecurityCheck.Query("SWSQSC", Query.ToString());
+                    }
+                    finally
+                    {
+                        SecurityCheck.Dispose();
+                    }
                     HostHelper.LogMessage("SendMessage Security Checked");
                     bool CanDoOperation = false;
                     if (bool.TryParse(SecurityResult, out CanDoOperation))
@@ -855,23 +874,23 @@ namespace WelreVia
             {
                 var Query = new StringBuilder();
                 Query.Append("<Query><Key>");
-                Query.Append(string.Format("<Workflow>{0}</Workflow>", WorkflowName));
+                Query.Append(string.Format("<Workflow>{0}</Workflow>", SecurityElement.Escape(WorkflowName)));
                 Query.Append(string.Format("<CompanyId><![CDATA[{0}]]></CompanyId>", CompanyCode));
-                Query.Append(string.Format("<Operation>{0}</Operation>", OperationName));
+                Query.Append(string.Format("<Operation>{0}</Operation>", SecurityElement.Escape(OperationName)));
                 if (!string.IsNullOrEmpty(Operator) && !string.IsNullOrEmpty(Secured) && Secured.ToUpper() != "FALSE") 
                 {
-                    Query.Append(string.Format("<Operator>{0}</Operator>", Operator));
-                    Query.Append(string.Format("<RoleId>{0}</RoleId>", RoleId));
+                    Query.Append(string.Format("<Operator>{0}</Operator>", SecurityElement.Escape(Operator)));
+                    Query.Append(string.Format("<RoleId>{0}</RoleId>", SecurityElement.Escape(RoleId)));
                     Query.Append(string.Format("<SecType>SO</SecType>"));
                 }
                 else if (!string.IsNullOrEmpty(ENetGuid)) 
                 {
-                    Query.Append(string.Format("<enetGuid>{0}</enetGuid>", ENetGuid));
+                    Query.Append(string.Format("<enetGuid>{0}</enetGuid>", SecurityElement.Escape(ENetGuid)));
                     Query.Append(string.Format("<SecType>SE</SecType>"));
                 }
                 else if(!string.IsNullOrEmpty(Operator)) 
                 {
-                    Query.Append(string.Format("<Operator>{0}</Operator>", Operator));
+                    Query.Append(string.Format("<Operator>{0}</Operator>", SecurityElement.Escape(Operator)));
                     Query.Append(string.Format("<SecType>UO</SecType>"));
                 }
                 else  
@@ -881,9 +900,16 @@ namespace WelreVia
                 }
                 Query.Append("</Key></Query>");
                 GlobalInstance SecurityCheck = new GlobalInstance(Instance, Product, Token);
-                SecurityCheck.SetOperatorDetails(HostHelper.WorkflowOperator, HostHelper.WorkflowOperatorPass, string.Empty, CompanyCode, string.Empty);
-                string CanDoOperation = SecurityCheck.Query("SWSQSC", Query.ToString());
-                SecurityCheck.Dispose();
+                string CanDoOperation;
+                try
+                {
+                    SecurityCheck.SetOperatorDetails(HostHelper.WorkflowOperator, HostHelper.WorkflowOperatorPass, string.Empty, CompanyCode, string.Empty);
+                    CanDoOperation = SecurityCheck.Query("SWSQSC", Query.ToString());
+                }
+                finally
+                {
+                    SecurityCheck.Dispose();
+                }
                 return CanDoOperation;
             }
             catch (Exception ex)
@@ -1655,7 +1681,7 @@ namespace WelreVia
             }
             catch (Exception ex)
             {
-                HostHelper.WriteEventLogMessage(string.Format("GetWorkflowOperations - {0}", WorkflowNameIn, ex.Message), EventLogEntryType.Error, Instance, CompanyCode);
+                HostHelper.WriteEventLogMessage(string.Format("GetWorkflowOperations - {0} - {1}", WorkflowNameIn, ex.Message), EventLogEntryType.Error, Instance, CompanyCode);
                 return HostHelper.GetExceptionOutput(ex.Message);
             }
         }
@@ -2284,6 +2310,12 @@ namespace WelreVia
             try
             {
                 HostHelper.LogMessage(string.Format("Starting Workflow '{0}' Version '{1}'...", WFServiceInfo.WorkflowName, WFServiceInfo.WorkflowVersion));
+                ContractName = string.Empty;
+                if (WFServiceInfo.Status == (int)WorkflowServiceStatus.Started && OldVersion == false)
+                {
+                    //already started, can be disregarded...
+                    return;
+                }
 
                 if (HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.ContainsKey(WFServiceInfo.WorkflowName + "-" + WFServiceInfo.WorkflowVersion))
                 {
@@ -2295,12 +2327,6 @@ namespace WelreVia
                     Handle.Dispose();
                     AppDomain.Unload(RemotingObj.ObjectDomain);
                     HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.Remove(WFServiceInfo.WorkflowName + "-" + WFServiceInfo.WorkflowVersion);
-                }
-                ContractName = string.Empty;
-                if (WFServiceInfo.Status == (int)WorkflowServiceStatus.Started && OldVersion == false)
-                {
-                    //already started, can be disregarded...
-                    return;
                 }
                 WFServiceInfo.BaseAddress = ServiceBaseAddress + Instance + "/" + CompanyCode + "/" + WFServiceInfo.WorkflowName;
                 CurrentWorkflowFileName = HostHelper.BELMEVELInstances[Instance][CompanyCode].DeploymentPath + WFServiceInfo.WorkflowName + "\\" + WFServiceInfo.WorkflowVersion + "\\" + WFServiceInfo.Source;
@@ -2331,6 +2357,7 @@ namespace WelreVia
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     finally
                     {
@@ -2393,6 +2420,7 @@ namespace WelreVia
                     catch (Exception)
                     {
                     }
+                    HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.Remove(WFServiceInfo.WorkflowName + "-" + WFServiceInfo.WorkflowVersion);
                 }
                 StopWorkflowServiceDatabase(Instance, CompanyCode, WFServiceInfo.WorkflowName, WorkflowServiceStatus.Faulted, DateTime.Now, WFServiceInfo.WorkflowVersion);
                 throw ex;

@@ -10,6 +10,7 @@ using System.Reflection;
 using System.Configuration;
 using System.Runtime;
 using System.Runtime.InteropServices;
+using System.Security;
 
 namespace WelreVia
 {
@@ -191,7 +192,8 @@ namespace WelreVia
 
                 BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
 
-                if (!Directory.Exists(FullDirectoryPath))
+                bool DirectoryExisted = Directory.Exists(FullDirectoryPath);
+                if (!DirectoryExisted)
                 {
                     if (CreateFolder)
                     {
@@ -199,7 +201,7 @@ namespace WelreVia
                     }
                 }
 
-                if (CreateFolder)
+                if (CreateFolder && !DirectoryExisted)
                 {
                     output.Message = string.Format("Directory '{0}' has been created.", FullDirectoryPath);
                 }
@@ -470,20 +472,20 @@ namespace WelreVia
                 int i = 0;
                 foreach (string workflowname in WorkflowServiceManager.GetAllWorkflowsWithDescriptions(Instance.ToUpper(), CompanyCode, out DescriptionList, out VersionList, out TransactionList))
                 {
-                    doc.Append(string.Format("<Workflow WorkflowName=\"{0}\" Description=\"{1}\" Version=\"{2}\" Transactions=\"{3}\">", workflowname, DescriptionList[i], VersionList[i], TransactionList[i]));
+                    doc.Append(string.Format("<Workflow WorkflowName=\"{0}\" Description=\"{1}\" Version=\"{2}\" Transactions=\"{3}\">", SecurityElement.Escape(workflowname), SecurityElement.Escape(DescriptionList[i]), SecurityElement.Escape(VersionList[i]), TransactionList[i]));
                     var operations = WorkflowServiceManager.GetWorkflowVersionOperations(Instance.ToUpper(), workflowname, VersionList[i], CompanyCode);
                     if (operations is BELMEVELHostLibrary.BELMEVELListOutput)
                     {
                         foreach (string operation in ((BELMEVELHostLibrary.BELMEVELListOutput)operations).ListOutput)
                         {
-                            doc.Append(string.Format("<Operation>{0}</Operation>", operation));
+                            doc.Append(string.Format("<Operation>{0}</Operation>", SecurityElement.Escape(operation)));
                         }
                     }
                     else
                     {
                         if (operations.IsError)
                         {
-                            doc.Append(string.Format("<Error>{0}</Error>", operations.Message));
+                            doc.Append(string.Format("<Error>{0}</Error>", SecurityElement.Escape(operations.Message)));
                         }
                     }
 
@@ -1022,6 +1024,7 @@ namespace WelreVia
             {
                 AppDomain currentDomain = AppDomain.CurrentDomain;
                 currentDomain.UnhandledException -= new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
+                System.Windows.Forms.Application.ThreadException -= new System.Threading.ThreadExceptionEventHandler(Application_ThreadException);
             }
             catch (Exception ex)
             {

@@ -105,6 +105,22 @@ namespace WelreVia.Tests
             Sink.Dispose();
         }
 
+        /// <summary>Runs the call with a notification template whose image is named by a path that is missing.</summary>
+        private static void WithImageAtMissingPath(Action Call)
+        {
+            string Template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "NotificationTemplate.htm");
+            string Text = File.ReadAllText(Template);
+            try
+            {
+                File.WriteAllText(Template, Text.Replace("src=\"Logo.jpg\"", "src=\"\\Missing\\Logo.jpg\""));
+                Call();
+            }
+            finally
+            {
+                File.WriteAllText(Template, Text);
+            }
+        }
+
         [Fact]
         public void SendTemplatedEmailSendsTheTestMailToEachRecipient()
         {
@@ -115,6 +131,9 @@ namespace WelreVia.Tests
             Assert.Contains("Company: EDU", Mail);
             Assert.Contains("filename=Logo.jpg", Mail);
             Assert.True(GetMessage("DEMO/EDU/SendTemplatedEmail?ToAddresses=a@localhost&FromAddress=wf@localhost&SmtpHost=localhost&SmtpPort=2524&MessageType=I&Username=wf&Password=wf&SSLEnabled=false", true).Length > 0);
+            // An image that is missing at its path is taken from the template folder.
+            WithImageAtMissingPath(() => GetMessage("DEMO/EDU/SendTemplatedEmail?ToAddresses=c@localhost&FromAddress=wf@localhost&SmtpHost=localhost&SmtpPort=2525&MessageType=I&Username=wf&Password=wf&SSLEnabled=false"));
+            Assert.Contains("filename=Logo.jpg", Sink.Received("RCPT TO:<c@localhost>").Single());
         }
 
         [Fact]
@@ -125,18 +144,24 @@ namespace WelreVia.Tests
                 Exchange.Prefixes.Add("http://127.0.0.1:2526/EWS/");
                 Exchange.Start();
                 XElement Mail = null;
-                Exchange.BeginGetContext(Request =>
+                AsyncCallback Receive = Request =>
                 {
                     HttpListenerContext Context = Exchange.EndGetContext(Request);
                     Mail = XElement.Load(Context.Request.InputStream);
                     Context.Response.Close();
-                }, null);
-                Assert.Equal("Test Notification Email sent successfully.", GetMessage("DEMO/EDU/SendTemplatedEmailExchange?ToAddresses=a@localhost&FromAddress=wf@localhost&ExchangeAddress=" +
-                    Uri.EscapeDataString("http://127.0.0.1:2526/EWS/Exchange.asmx") + "&ExchangeDomain=D&ExchangeUsername=u&ExchangePassword=p&ExchangeVersion=2010&ExchangeValidateCertificate=false"));
+                };
+                string Route = "DEMO/EDU/SendTemplatedEmailExchange?ToAddresses=a@localhost&FromAddress=wf@localhost&ExchangeAddress=" +
+                    Uri.EscapeDataString("http://127.0.0.1:2526/EWS/Exchange.asmx") + "&ExchangeDomain=D&ExchangeUsername=u&ExchangePassword=p&ExchangeVersion=2010&ExchangeValidateCertificate=false";
+                Exchange.BeginGetContext(Receive, null);
+                Assert.Equal("Test Notification Email sent successfully.", GetMessage(Route));
                 Assert.Equal("BELMEVEL Workflow Service Information Notification", Mail.Element("Subject").Value);
                 Assert.Equal("Exchange2010", Mail.Attribute("Version").Value);
                 Assert.Equal("a@localhost", Mail.Element("ToRecipient").Value);
                 Assert.Contains("Company: EDU", Mail.Element("Body").Value);
+                Assert.Equal("Logo.jpg", Mail.Element("Attachment").Attribute("Name").Value);
+                // An image that is missing at its path is taken from the template folder.
+                Exchange.BeginGetContext(Receive, null);
+                WithImageAtMissingPath(() => GetMessage(Route));
                 Assert.Equal("Logo.jpg", Mail.Element("Attachment").Attribute("Name").Value);
             }
         }
@@ -151,6 +176,26 @@ namespace WelreVia.Tests
             Assert.Contains(Log.Entries.Cast<EventLogEntry>().Skip(Entries), e => e.Message.Contains(Text) && e.EntryType == EventLogEntryType.Error);
             Assert.Contains("RCPT TO:<admin@localhost>", Sink.Received(Text).First());
             Assert.Contains(XDocument.Load(Inbox).Root.Elements("Item"), i => i.Element("Operator").Value == "ADMIN" && i.Element("Subject").Value.Contains(Text));
+        }
+
+        [Fact]
+        public void AMessageWithNoInstanceIsMailedAndPostedToEveryLoadedCompany()
+        {
+            string SecondInbox = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ErpData/SECOND/Inbox.xml");
+            Directory.CreateDirectory(Path.GetDirectoryName(SecondInbox));
+            File.Delete(SecondInbox);
+            HostHelper.BELMEVELInstances.Add("SECOND", new Dictionary<string, CompanyInfo> { { "EDU2", Company } });
+            try
+            {
+                HostHelper.WriteEventLogMessage("Seen by every company", EventLogEntryType.Error);
+                Assert.Contains("Seen by every company", Sink.Received("Company: EDU2").Single());
+                Assert.Single(XDocument.Load(SecondInbox).Root.Elements("Item"));
+                Assert.Single(XDocument.Load(Inbox).Root.Elements("Item"));
+            }
+            finally
+            {
+                HostHelper.BELMEVELInstances.Remove("SECOND");
+            }
         }
 
         [Fact]

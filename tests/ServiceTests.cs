@@ -109,6 +109,7 @@ namespace WelreVia.Tests
         {
             Assert.Equal("True", GetText("DEMO/EDU/WF/Op/CanCallOperation?Operator=ADMIN&Secured=true&RoleId=1"));
             Assert.Equal("False", GetText("DEMO/EDU/WF/Op/CanCallOperation?Operator=CLERK&Secured=true&RoleId=1"));
+            Assert.Equal("False", GetText("DEMO/EDU/WF/Op/CanCallOperation?Operator=R%26D&Secured=true&RoleId=1"));
         }
 
         [Fact]

@@ -11,6 +11,15 @@ using static WelreVia.Tests.HostFixture;
 
 namespace WelreVia.Tests
 {
+    /// <summary>Reads HostHelper in the AppDomain of a hosted workflow.</summary>
+    public class DomainProbe : MarshalByRefObject
+    {
+        public string[] Companies(string Instance)
+        {
+            return HostHelper.BELMEVELInstances[Instance].Keys.ToArray();
+        }
+    }
+
     /// <summary>Jobs 12, 13, 15-18, 20, 22, 23 and 25 on the sample workflow Order of the ERP stand-in.</summary>
     [Collection("Host")]
     public class WorkflowTests
@@ -31,6 +40,17 @@ namespace WelreVia.Tests
         private static string Send(string Operation, string Variables)
         {
             return "DEMO/EDU/Order/" + Operation + "?WaitReply=true&Parameters=" + Uri.EscapeDataString("<Variables>" + Variables + "</Variables>");
+        }
+
+        /// <summary>Puts a copy of version 000001 into the ERP as version 000002.</summary>
+        private static void AddVersion2ToErp()
+        {
+            string Erp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ErpData/DEMO/Customized/Company_EDU/Workflows/Order/");
+            Directory.CreateDirectory(Erp + "000002");
+            foreach (string File in Directory.GetFiles(Erp + "000001"))
+            {
+                System.IO.File.WriteAllText(Path.Combine(Erp + "000002", Path.GetFileName(File)), System.IO.File.ReadAllText(File).Replace("000001", "000002"));
+            }
         }
 
         private static string[] Hosted
@@ -68,12 +88,7 @@ namespace WelreVia.Tests
         [Fact]
         public void StartAllWorkflowsStartsTheCurrentAndTheOldVersion()
         {
-            string Erp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ErpData/DEMO/Customized/Company_EDU/Workflows/Order/");
-            Directory.CreateDirectory(Erp + "000002");
-            foreach (string File in Directory.GetFiles(Erp + "000001"))
-            {
-                System.IO.File.WriteAllText(Path.Combine(Erp + "000002", Path.GetFileName(File)), System.IO.File.ReadAllText(File).Replace("000001", "000002"));
-            }
+            AddVersion2ToErp();
             GetMessage(Deploy("000002"));
             Assert.Equal("000001", Db.Scalar("SELECT Version FROM OldWorkflowVersions WHERE WorkflowName = 'Order'"));
             Assert.Equal("Workflows stopped successfully", GetMessage("DEMO/StopAllWorkflows"));
@@ -93,6 +108,25 @@ namespace WelreVia.Tests
         }
 
         [Fact]
+        public void AVersionThatFailsToOpenIsNotLeftHosted()
+        {
+            GetMessage("DEMO/StopAllWorkflows");
+            File.WriteAllText(Deployed + "000001/Order.xaml", "<Activity xmlns=\"http://schemas.microsoft.com/netfx/2009/xaml/activities\"><Sequence /></Activity>");
+            GetMessage("DEMO/StartAllWorkflows");
+            Assert.Empty(Hosted);
+            Assert.Equal(102, Db.Scalar("SELECT Status FROM WorkflowMaster"));
+        }
+
+        [Fact]
+        public void LoadAllCompanyDetailsRefreshesEachHostedWorkflowWithItsOwnCompany()
+        {
+            GetMessage("DEMO/LoadAllCompanyDetails?CompanyCode=");
+            DomainProbe Probe = (DomainProbe)HostHelper.BELMEVELInstances["DEMO"]["EDU"].HostedWorkflows["Order-000001"].ObjectDomain
+                .CreateInstanceAndUnwrap(typeof(DomainProbe).Assembly.FullName, typeof(DomainProbe).FullName);
+            Assert.Equal(new[] { "EDU" }, Probe.Companies("DEMO"));
+        }
+
+        [Fact]
         public void GetWorkflowsOperationsListsWorkflowsWithOperationsAndTransactions()
         {
             GetMessage(Send("Submit", "<BELMEVELOperator>ADMIN</BELMEVELOperator>"));
@@ -100,6 +134,8 @@ namespace WelreVia.Tests
             Assert.Equal("Sales order approval", Workflow.Attribute("Description").Value);
             Assert.Equal("1", Workflow.Attribute("Transactions").Value);
             Assert.Equal(new[] { "Submit", "Approve" }, Workflow.Elements("Operation").Select(o => o.Value));
+            Db.Scalar("UPDATE WorkflowMaster SET Description = 'Sales & <approval>'");
+            Assert.Equal("Sales & <approval>", XElement.Parse(GetMessage("DEMO/EDU/GetWorkflowsOperations")).Element("Workflow").Attribute("Description").Value);
         }
 
         [Fact]
@@ -119,6 +155,9 @@ namespace WelreVia.Tests
             Assert.Equal("Order/0/0/1", Summary("SELECT PersistSummary FROM WorkflowInstancesSummary WHERE PersistIndex = @p0"));
             Assert.Equal("No Output result found in send workflow", GetMessage(Send("Submit", Variables).Replace("WaitReply=true", "WaitReply=false")));
             Assert.Equal("The operation 'Ship' is not received by this endpoint.", GetMessage(Send("Ship", Variables), true));
+            // Markup and references stay as they are; a bare '&' is escaped.
+            string Input = "<?xml version=\"1.0\"?><Variables><BELMEVELOperator>ADMIN</BELMEVELOperator><Note a=\"1\">Tom &amp; Jerry & co</Note></Variables>";
+            Assert.Equal(Input.Replace("& co", "&amp; co"), GetMessage("DEMO/EDU/Order/Submit?WaitReply=true&Parameters=" + Uri.EscapeDataString(Input)));
         }
 
         [Fact]
@@ -163,9 +202,15 @@ namespace WelreVia.Tests
         [Fact]
         public void RemoveAllWorkflowsClearsTheCompany()
         {
+            AddVersion2ToErp();
+            GetMessage(Deploy("000002"));
+            AppDomain[] Domains = HostHelper.BELMEVELInstances["DEMO"]["EDU"].HostedWorkflows.Values.Select(h => h.ObjectDomain).ToArray();
             Assert.Equal("All workflows for company 'EDU' has successfully been removed.", GetMessage("DEMO/EDU/RemoveAllWorkflows"));
             Assert.Empty(Hosted);
             Assert.Empty(List("DEMO/EDU/GetAllWorkflows"));
+            Assert.All(Domains, d => Assert.Throws<AppDomainUnloadedException>(() => d.FriendlyName));
+            // The old version's address is free again.
+            GetMessage(Deploy("000001"));
         }
 
         [Fact]

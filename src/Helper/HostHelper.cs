@@ -86,7 +86,6 @@ namespace WelreVia.Helper
                         {
                             foreach (string company in HostHelper.BELMEVELInstances[instanceName].Keys)
                             {
-                                CompanyCode = company;
                                 SendEmail(Message, EntryType, instanceName, company, IsSecurity);
                             }
                         }
@@ -135,8 +134,7 @@ namespace WelreVia.Helper
                         {
                             foreach (string company in HostHelper.BELMEVELInstances[instanceName].Keys)
                             {
-                                CompanyCode = company;
-                                PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[instanceName][company].NotifyBELMEVELUsers, Instance, CompanyCode);
+                                PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[instanceName][company].NotifyBELMEVELUsers, Instance, company);
                             }
                         }
                         else
@@ -212,11 +210,11 @@ namespace WelreVia.Helper
                     client_mailMessage = new MailMessage();
                     client_mailMessage.IsBodyHtml = true;
                     client_mailMessage.Subject = ErrorNotificationSubject;
-                    // A semicolon list such as "a@x;b@x" is split; an empty entry, as from a
-                    // trailing ';', makes To.Add throw.
+                    // A semicolon list such as "a@x;b@x" is split; empty entries, as from a
+                    // trailing ';', are passed over.
                     if (ToAddresses.Contains(";"))
                     {
-                        string[] toAddresses = ToAddresses.Split(';');
+                        string[] toAddresses = ToAddresses.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string ToAddress in toAddresses)
                         {
                             client_mailMessage.To.Add(ToAddress);
@@ -245,12 +243,13 @@ namespace WelreVia.Helper
                     }
 
                     // In async mode the message is handed over as UserState and disposed in
-                    // client_SendCompleted. The finally block must skip it, or the attachments
-                    // would close while sending.
+                    // client_SendCompleted. Once handed over, the finally block must skip it, or
+                    // the attachments would close while sending.
                     if (Async)
                     {
                         client.SendCompleted += new SendCompletedEventHandler(client_SendCompleted);
                         client.SendAsync(client_mailMessage, client_mailMessage);
+                        client_mailMessage = null;
                         LogMessage("Email sent asynchronously");
                     }
                     else
@@ -268,8 +267,8 @@ namespace WelreVia.Helper
                 if (streamReader != null)
                     streamReader.Close();
 
-                // client_mailMessage has been setup for Sync email and needs to be cleaned up
-                if (!Async)
+                // client_mailMessage has been setup for Sync email, or was not handed over, and needs to be cleaned up
+                if (!Async || client_mailMessage != null)
                 {
                     if (client_mailMessage != null)
                     {
@@ -384,7 +383,7 @@ namespace WelreVia.Helper
                     message.Subject = ErrorNotificationSubject;
                     if (ToAddresses.Contains(";"))
                     {
-                        string[] toAddresses = ToAddresses.Split(';');
+                        string[] toAddresses = ToAddresses.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                         foreach (string ToAddress in toAddresses)
                         {
                             message.ToRecipients.Add(ToAddress);
@@ -433,7 +432,8 @@ namespace WelreVia.Helper
                     // 5 is the length of SRC=" so pos lands on the first character of the path.
                     pos = OldCapitalBody.IndexOf("SRC=\"", pos) + 5;
                     int quote = OldCapitalBody.IndexOf("\"", pos) - pos;
-                    string name = NewBody.Substring(pos, quote);
+                    string source = NewBody.Substring(pos, quote);
+                    string name = source;
                     if (name.StartsWith("file:///"))
                     {
                         name = name.Remove(0, 8);
@@ -443,7 +443,7 @@ namespace WelreVia.Helper
                     string FullFileName = "";
                     if (!File.Exists(name))
                     {
-                        if (!File.Exists(BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
+                        if (File.Exists(BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
                               name.Substring(name.LastIndexOf("\\") + 1)))
                             FullFileName = BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
                                   name.Substring(name.LastIndexOf("\\") + 1);
@@ -465,7 +465,7 @@ namespace WelreVia.Helper
 
                         // Replaces every occurrence of the path, not just this src. The same image
                         // repeated therefore becomes one attachment.
-                        NewBody = NewBody.Replace(name, "cid:" + attachmentLink);
+                        NewBody = NewBody.Replace(source, "cid:" + attachmentLink);
                         OldCapitalBody = NewBody.ToUpper();
                     }
                     else
@@ -497,7 +497,8 @@ namespace WelreVia.Helper
                 {
                     pos = OldCapitalBody.IndexOf("SRC=\"", pos) + 5;
                     int quote = OldCapitalBody.IndexOf("\"", pos) - pos;
-                    string name = NewBody.Substring(pos, quote);
+                    string source = NewBody.Substring(pos, quote);
+                    string name = source;
                     if (name.StartsWith("file:///"))
                     {
                         name = name.Remove(0, 8);
@@ -507,7 +508,7 @@ namespace WelreVia.Helper
                     string FullFileName = "";
                     if (!File.Exists(name))
                     {
-                        if (!File.Exists(BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
+                        if (File.Exists(BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
                               name.Substring(name.LastIndexOf("\\") + 1)))
                             FullFileName = BodyTemplatePath.Substring(0, BodyTemplatePath.LastIndexOf("\\") + 1) +
                                   name.Substring(name.LastIndexOf("\\") + 1);
@@ -529,7 +530,7 @@ namespace WelreVia.Helper
                         attachment.ContentId = attachmentLink;
                         CurrentMessage.Attachments.Add(attachment);
 
-                        NewBody = NewBody.Replace(name, "cid:" + attachmentLink);
+                        NewBody = NewBody.Replace(source, "cid:" + attachmentLink);
                         OldCapitalBody = NewBody.ToUpper();
                     }
                     else
