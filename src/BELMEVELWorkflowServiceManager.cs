@@ -119,7 +119,7 @@ namespace WelreVia
                 WFServiceInfo.Source = DepForLater.SelectSingleNode("//WorkflowConfig/WorkflowDetails/WorkflowSourceFile").InnerText;
                 WFServiceInfo.BriefDescription = DepForLater.SelectSingleNode("//WorkflowConfig/WorkflowDetails/BriefDescription").InnerText;
                 WFServiceInfo.KeyIdDescription = DepForLater.SelectSingleNode("//WorkflowConfig/WorkflowDetails/KeyIdDescription").InnerText;
-                WFServiceInfo.Status = (int)BELMEVELWorkflowServiceManager.WorkflowServiceStatus.Stopped;
+                WFServiceInfo.Status = (int)WorkflowServiceStatus.Stopped;
                 HostHelper.LogMessage("Add wf to DB");
                 AddWorkflowToDatabase(CompanyCode, WFServiceInfo, ConnectionString);
                 NewWorkflowDeployed = true;
@@ -135,7 +135,7 @@ namespace WelreVia
                     }
                 }
                 Directory.Move(BaseDeploymentFolder, ReplacedPath);
-                WFServiceInfo.Status = (int)BELMEVELWorkflowServiceManager.WorkflowServiceStatus.Stopped;
+                WFServiceInfo.Status = (int)WorkflowServiceStatus.Stopped;
                 string ExceptionMessage = string.Empty;
                 HostHelper.LogMessage("Starting Service...");
                 StartService(Instance, CompanyCode, WFServiceInfo, out ExceptionMessage, false, ServiceBaseAddress);
@@ -966,8 +966,8 @@ namespace WelreVia
                 myConnection = new SqlConnection(HostHelper.BELMEVELInstances[Instance][CompanyCode].ConnectionString);
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("[dbo].[GetTrackingDetails]", myConnection);
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@KeyId", (object)KeyId));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
                 myCommand.CommandType = CommandType.StoredProcedure;
                 Reader = myCommand.ExecuteReader();
                 DateTime HeaderCompleteTime;
@@ -977,7 +977,7 @@ namespace WelreVia
                 string ServiceBaseAddress = "http://" + ConfigurationManager.AppSettings["servicebaseaddress"];
 
                 sb.Append("<?xml-stylesheet type='text/xsl' href='../../../BELMEVELTrackingTransform.xsl' ?>");
-                sb.Append(string.Format("<Query WorkflowName=\"{0}\" KeyId=\"{1}\" BaseAddress=\"{2}\" TotalExecutionTime=\"{3}\" >", (object)WorkflowName, (object)KeyId, ServiceBaseAddress, (object)(HeaderCompleteTime - HeaderStartTime)));
+                sb.Append(string.Format("<Query WorkflowName=\"{0}\" KeyId=\"{1}\" BaseAddress=\"{2}\" TotalExecutionTime=\"{3}\" >", WorkflowName, KeyId, ServiceBaseAddress, HeaderCompleteTime - HeaderStartTime));
                 int OrderCount = 0;
                 int CounterDepth = 0;
                 string ParentActivityDescription = string.Empty;
@@ -987,14 +987,14 @@ namespace WelreVia
                     sb.Append("<Item>");
                     //add 1 to the order counter before the reader is read, this allows the html/rss projections to display the value corretly as 1 (as arrays start at 0, our datatabase record would need to hold 1 to display 1)
                     OrderCount++;
-                    sb.Append(string.Format("<ExecutionOrder><![CDATA[{0}]]></ExecutionOrder>", (object)OrderCount));
+                    sb.Append(string.Format("<ExecutionOrder><![CDATA[{0}]]></ExecutionOrder>", OrderCount));
                     string activityDescription = Reader["ActivityDescription"].ToString();
-                    sb.Append(string.Format("<ActivityName><![CDATA[{0}]]></ActivityName>", (object)activityDescription));
-                    sb.Append(string.Format("<ActivityInstanceId><![CDATA[{0}]]></ActivityInstanceId>", (object)Reader["ActivityInstanceId"].ToString()));
-                    sb.Append(string.Format("<ActivityId><![CDATA[{0}]]></ActivityId>", (object)Reader["ActivityNumber"].ToString()));
+                    sb.Append(string.Format("<ActivityName><![CDATA[{0}]]></ActivityName>", activityDescription));
+                    sb.Append(string.Format("<ActivityInstanceId><![CDATA[{0}]]></ActivityInstanceId>", Reader["ActivityInstanceId"].ToString()));
+                    sb.Append(string.Format("<ActivityId><![CDATA[{0}]]></ActivityId>", Reader["ActivityNumber"].ToString()));
                     string activityTypeName = Reader["ActivityType"].ToString();
-                    sb.Append(string.Format("<ActivityTypeFullName><![CDATA[{0}]]></ActivityTypeFullName>", (object)activityTypeName));
-                    sb.Append(string.Format("<ActivityType><![CDATA[{0}]]></ActivityType>", (object)activityTypeName.Substring(activityTypeName.LastIndexOf(".") + 1)));
+                    sb.Append(string.Format("<ActivityTypeFullName><![CDATA[{0}]]></ActivityTypeFullName>", activityTypeName));
+                    sb.Append(string.Format("<ActivityType><![CDATA[{0}]]></ActivityType>", activityTypeName.Substring(activityTypeName.LastIndexOf(".") + 1)));
 
                     if (activityTypeName == "System.ServiceModel.Activities.Receive")
                     {
@@ -1011,9 +1011,9 @@ namespace WelreVia
                         ParentActivityDescription = string.Format("{0} - {1}", CounterDepth, activityDescription);
                     }
 
-                    sb.Append(string.Format("<ParentReceiveActivity><![CDATA[{0}]]></ParentReceiveActivity>", (object)ParentActivityDescription));
-                    sb.Append(string.Format("<Operator><![CDATA[{0}]]></Operator>", (object)Reader["Operator"].ToString()));
-                    sb.Append(string.Format("<Status><![CDATA[{0}]]></Status>", (object)Reader["Status"].ToString()));
+                    sb.Append(string.Format("<ParentReceiveActivity><![CDATA[{0}]]></ParentReceiveActivity>", ParentActivityDescription));
+                    sb.Append(string.Format("<Operator><![CDATA[{0}]]></Operator>", Reader["Operator"].ToString()));
+                    sb.Append(string.Format("<Status><![CDATA[{0}]]></Status>", Reader["Status"].ToString()));
                     var Status = (int)Reader["Status"];
 
                     string Strstatus = null;
@@ -1034,7 +1034,7 @@ namespace WelreVia
                     {
                         Start = HeaderStartTime;
                     }
-                    sb.Append(string.Format("<ExecutionTime><![CDATA[{0}]]></ExecutionTime>", (object)((DateTime)End - (DateTime)Start)));
+                    sb.Append(string.Format("<ExecutionTime><![CDATA[{0}]]></ExecutionTime>", (DateTime)End - (DateTime)Start));
                     sb.Append("</Item>");
                 }
 
@@ -1065,8 +1065,8 @@ namespace WelreVia
                 myConnection = new SqlConnection(ConnectionString);
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("[dbo].[GetWorkflowEndDate]", myConnection);
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@KeyId", (object)KeyId));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
                 myCommand.CommandType = CommandType.StoredProcedure;
                 Reader = myCommand.ExecuteReader();
                 if (Reader.Read())
@@ -1177,7 +1177,7 @@ namespace WelreVia
                 myConnection = new SqlConnection(HostHelper.BELMEVELInstances[Instance][CompanyCode].ConnectionString);
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.GetWorkflowService", myConnection);
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                 myCommand.CommandType = CommandType.StoredProcedure;
                 Reader = myCommand.ExecuteReader();
                 WorkflowServiceInfo WFServiceInfo = null;
@@ -1241,18 +1241,18 @@ namespace WelreVia
                 }
                 SqlCommand myCommand = new SqlCommand("dbo.AddWorkflowService", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WFServiceInfo.WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@Description", (object)WFServiceInfo.BriefDescription));
-                myCommand.Parameters.Add(new SqlParameter("@KeyDescription", (object)WFServiceInfo.KeyIdDescription));
-                myCommand.Parameters.Add(new SqlParameter("@BaseAddress", (object)WFServiceInfo.BaseAddress));
-                myCommand.Parameters.Add(new SqlParameter("@Source", (object)WFServiceInfo.Source));
-                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", (object)WFServiceInfo.ContractName));
-                myCommand.Parameters.Add(new SqlParameter("@Status", (object)WFServiceInfo.Status));
-                myCommand.Parameters.Add(new SqlParameter("@DateCreated", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@DateDeployed", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@StartDate", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@Version", (object)WFServiceInfo.WorkflowVersion));
-                myCommand.Parameters.Add(new SqlParameter("@PersistSummary", (object)ExistingPersistData));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WFServiceInfo.WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@Description", WFServiceInfo.BriefDescription));
+                myCommand.Parameters.Add(new SqlParameter("@KeyDescription", WFServiceInfo.KeyIdDescription));
+                myCommand.Parameters.Add(new SqlParameter("@BaseAddress", WFServiceInfo.BaseAddress));
+                myCommand.Parameters.Add(new SqlParameter("@Source", WFServiceInfo.Source));
+                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", WFServiceInfo.ContractName));
+                myCommand.Parameters.Add(new SqlParameter("@Status", WFServiceInfo.Status));
+                myCommand.Parameters.Add(new SqlParameter("@DateCreated", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@DateDeployed", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@StartDate", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@Version", WFServiceInfo.WorkflowVersion));
+                myCommand.Parameters.Add(new SqlParameter("@PersistSummary", ExistingPersistData));
                 SqlParameter ReturnValue = new SqlParameter("@Return_Value", DbType.Int32);
 
 
@@ -1267,10 +1267,10 @@ namespace WelreVia
                 }
                 myCommand = new SqlCommand("dbo.UpdateWorkflowPersistanceSummary", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@PersistIndex", (object)PersistIndex));
-                myCommand.Parameters.Add(new SqlParameter("@PersistData", (object)ExistingPersistData));
-                myCommand.Parameters.Add(new SqlParameter("@PersistDate", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@PersistIncrement", (object)NewVersionNumber));
+                myCommand.Parameters.Add(new SqlParameter("@PersistIndex", PersistIndex));
+                myCommand.Parameters.Add(new SqlParameter("@PersistData", ExistingPersistData));
+                myCommand.Parameters.Add(new SqlParameter("@PersistDate", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@PersistIncrement", NewVersionNumber));
                 myCommand.ExecuteNonQuery();
             }
 
@@ -1301,13 +1301,13 @@ namespace WelreVia
                     myConnection.Open();
                     SqlCommand GetPersistanceSummaryCommand = new SqlCommand("dbo.GetWorkflowInstancesSummary", myConnection);
                     GetPersistanceSummaryCommand.CommandType = CommandType.StoredProcedure;
-                    GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
+                    GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                     string ExistingPersistData = GetPersistanceSummaryCommand.ExecuteScalar() as string;
                     if (ExistingPersistData == null)
                     {
                         GetPersistanceSummaryCommand = new SqlCommand("dbo.GetWorkflowPersistanceSummary", myConnection);
                         GetPersistanceSummaryCommand.CommandType = CommandType.StoredProcedure;
-                        GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", (object)PersistIndex));
+                        GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", PersistIndex));
                         ExistingPersistData = GetPersistanceSummaryCommand.ExecuteScalar() as string;
                         int Increment = 100;
                         if (ExistingPersistData == null)
@@ -1317,10 +1317,10 @@ namespace WelreVia
                         }
                         SqlCommand UpdatePersistanceSummaryCommand = new SqlCommand("dbo.UpdateWorkflowPersistanceSummary", myConnection);
                         UpdatePersistanceSummaryCommand.CommandType = CommandType.StoredProcedure;
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", (object)PersistIndex));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistData", (object)ExistingPersistData));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistDate", (object)DateTime.Now));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIncrement", (object)Increment));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", PersistIndex));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistData", ExistingPersistData));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistDate", DateTime.Now));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIncrement", Increment));
                         UpdatePersistanceSummaryCommand.ExecuteNonQuery();
                     }
                     string ClearData = Decrypt(ExistingPersistData);
@@ -1329,10 +1329,10 @@ namespace WelreVia
                     {
                         SqlCommand UpdatePersistanceSummaryCommand = new SqlCommand("dbo.UpdateWorkflowPersistanceSummary", myConnection);
                         UpdatePersistanceSummaryCommand.CommandType = CommandType.StoredProcedure;
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", (object)PersistIndex));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistData", (object)ExistingPersistData));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistDate", (object)DateTime.Now));
-                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIncrement", (object)1));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", PersistIndex));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistData", ExistingPersistData));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistDate", DateTime.Now));
+                        UpdatePersistanceSummaryCommand.Parameters.Add(new SqlParameter("@PersistIncrement", 1));
                         UpdatePersistanceSummaryCommand.ExecuteNonQuery();
                     }
                     int Instances = int.Parse(Variables[1]) + InstancesStarted;
@@ -1341,18 +1341,18 @@ namespace WelreVia
                     string NewPersistData = string.Format("{0}/{1}/{2}/{3}", WorkflowName, Instances, localBELMEVELReceives, localExternalReceives);
                     SqlCommand UpdateInstancesSummaryCommand = new SqlCommand("dbo.UpdateWorkflowInstancesSummary", myConnection);
                     UpdateInstancesSummaryCommand.CommandType = CommandType.StoredProcedure;
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@Instances", (object)Instances));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@BELMEVELReceives", (object)localBELMEVELReceives));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@ExternalReceives", (object)localExternalReceives));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@PersistSummary", (object)Encrypt(NewPersistData)));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowDate", (object)DateTime.Now));
-                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", (object)PersistIndex));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@Instances", Instances));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@BELMEVELReceives", localBELMEVELReceives));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@ExternalReceives", localExternalReceives));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@PersistSummary", Encrypt(NewPersistData)));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowDate", DateTime.Now));
+                    UpdateInstancesSummaryCommand.Parameters.Add(new SqlParameter("@PersistIndex", PersistIndex));
                     UpdateInstancesSummaryCommand.ExecuteNonQuery();
 
                     GetPersistanceSummaryCommand = new SqlCommand("dbo.GetWorkflowInstancesDetail", myConnection);
                     GetPersistanceSummaryCommand.CommandType = CommandType.StoredProcedure;
-                    GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
+                    GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                     GetPersistanceSummaryCommand.Parameters.Add(new SqlParameter("@WorkflowDate", ((DateTime.Now.ToLocalTime()).ToString("yyyyMMdd"))));
 
                     string ExistingPersistDetailData = GetPersistanceSummaryCommand.ExecuteScalar() as string;
@@ -1370,12 +1370,12 @@ namespace WelreVia
                     string NewDetailPersistData = string.Format("{0}/{1}/{2}/{3}", WorkflowName, DetailInstances, DetailBELMEVELReceives, DetailExternalReceives);
                     SqlCommand UpdateInstancesDetailCommand = new SqlCommand("dbo.UpdateWorkflowInstancesDetail", myConnection);
                     UpdateInstancesDetailCommand.CommandType = CommandType.StoredProcedure;
-                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
+                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                     UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@WorkflowDate", ((DateTime.Now.ToLocalTime()).ToString("yyyyMMdd"))));
-                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@Instances", (object)DetailInstances));
-                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@BELMEVELReceives", (object)DetailBELMEVELReceives));
-                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@ExternalReceives", (object)DetailExternalReceives));
-                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@PersistSummary", (object)Encrypt(NewDetailPersistData)));
+                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@Instances", DetailInstances));
+                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@BELMEVELReceives", DetailBELMEVELReceives));
+                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@ExternalReceives", DetailExternalReceives));
+                    UpdateInstancesDetailCommand.Parameters.Add(new SqlParameter("@PersistSummary", Encrypt(NewDetailPersistData)));
                     UpdateInstancesDetailCommand.ExecuteNonQuery();
                 }
                 catch (Exception ex)
@@ -1407,7 +1407,7 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.RemoveWorkflowService", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                 myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1434,17 +1434,17 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.AddWorkflowOldVersion", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WFServiceInfo.WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@Description", (object)WFServiceInfo.BriefDescription));
-                myCommand.Parameters.Add(new SqlParameter("@KeyDescription", (object)WFServiceInfo.KeyIdDescription));
-                myCommand.Parameters.Add(new SqlParameter("@BaseAddress", (object)WFServiceInfo.BaseAddress));
-                myCommand.Parameters.Add(new SqlParameter("@Source", (object)WFServiceInfo.Source));
-                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", (object)WFServiceInfo.ContractName));
-                myCommand.Parameters.Add(new SqlParameter("@Status", (object)WFServiceInfo.Status));
-                myCommand.Parameters.Add(new SqlParameter("@DateCreated", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@DateDeployed", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@StartDate", (object)DateTime.Now));
-                myCommand.Parameters.Add(new SqlParameter("@Version", (object)WFServiceInfo.WorkflowVersion));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WFServiceInfo.WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@Description", WFServiceInfo.BriefDescription));
+                myCommand.Parameters.Add(new SqlParameter("@KeyDescription", WFServiceInfo.KeyIdDescription));
+                myCommand.Parameters.Add(new SqlParameter("@BaseAddress", WFServiceInfo.BaseAddress));
+                myCommand.Parameters.Add(new SqlParameter("@Source", WFServiceInfo.Source));
+                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", WFServiceInfo.ContractName));
+                myCommand.Parameters.Add(new SqlParameter("@Status", WFServiceInfo.Status));
+                myCommand.Parameters.Add(new SqlParameter("@DateCreated", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@DateDeployed", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@StartDate", DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@Version", WFServiceInfo.WorkflowVersion));
                 myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1471,11 +1471,11 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.StartWorkflowService", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@Status", (object)Status));
-                myCommand.Parameters.Add(new SqlParameter("@StartDate", (object)StartDate));
-                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", (object)ContractName));
-                myCommand.Parameters.Add(new SqlParameter("@Version", (object)Version));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@Status", Status));
+                myCommand.Parameters.Add(new SqlParameter("@StartDate", StartDate));
+                myCommand.Parameters.Add(new SqlParameter("@DefaultContract", ContractName));
+                myCommand.Parameters.Add(new SqlParameter("@Version", Version));
                 myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1502,10 +1502,10 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.StopWorkflowService", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@Status", (object)Status));
-                myCommand.Parameters.Add(new SqlParameter("@EndDate", (object)EndDate));
-                myCommand.Parameters.Add(new SqlParameter("@Version", (object)Version));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@Status", Status));
+                myCommand.Parameters.Add(new SqlParameter("@EndDate", EndDate));
+                myCommand.Parameters.Add(new SqlParameter("@Version", Version));
                 myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1532,10 +1532,10 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.RetireWorkflowService", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@Version", (object)Version));
-                myCommand.Parameters.Add(new SqlParameter("@Status", (object)Status));
-                myCommand.Parameters.Add(new SqlParameter("@EndDate", (object)EndDate));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@Version", Version));
+                myCommand.Parameters.Add(new SqlParameter("@Status", Status));
+                myCommand.Parameters.Add(new SqlParameter("@EndDate", EndDate));
                 myCommand.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -1746,10 +1746,10 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand(QueryString, myConnection);
                 myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)(WorkflowName ?? string.Empty)));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName ?? string.Empty));
                 if (!string.IsNullOrEmpty(CurrentStatus))
                 {
-                    myCommand.Parameters.Add(new SqlParameter("@Status", (object)CurrentStatus));
+                    myCommand.Parameters.Add(new SqlParameter("@Status", CurrentStatus));
                 }
                 Reader = myCommand.ExecuteReader();
                 List<string> WorkflowList = new List<string>();
@@ -1943,8 +1943,8 @@ namespace WelreVia
                 string QueryString = "SELECT [InstanceId] FROM [dbo].[TrackingHeader] WHERE WorkflowName = @WorkflowName AND KeyId = @KeyId";
                 SqlCommand myCommand = new SqlCommand(QueryString, myConnection);
                 myCommand.CommandType = CommandType.Text;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)(WorkflowName ?? string.Empty)));
-                myCommand.Parameters.Add(new SqlParameter("@KeyId", (object)(KeyId ?? string.Empty)));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName ?? string.Empty));
+                myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId ?? string.Empty));
                 Guid InstanceId = (Guid)myCommand.ExecuteScalar();
                 return InstanceId;
             }
@@ -2139,7 +2139,7 @@ namespace WelreVia
                     RelevantVariablesReader = new SqlCommand(command, myConnection)
                     {
                         CommandType = CommandType.Text,
-                        Parameters = { new SqlParameter("@WorkflowName", (object)(WorkflowName ?? string.Empty)) }
+                        Parameters = { new SqlParameter("@WorkflowName", WorkflowName ?? string.Empty) }
                     }.ExecuteReader();
                     while (RelevantVariablesReader.Read())
                     {
@@ -2212,7 +2212,7 @@ namespace WelreVia
                 AllInstancesReader = new SqlCommand(QueryBuilder.ToString(), myConnection)
                 {
                     CommandType = CommandType.Text,
-                    Parameters = { new SqlParameter("@WorkflowName", (object)(WorkflowName ?? string.Empty)) }
+                    Parameters = { new SqlParameter("@WorkflowName", WorkflowName ?? string.Empty) }
                 }.ExecuteReader();
                 while (AllInstancesReader.Read())
                 {
@@ -2526,7 +2526,7 @@ namespace WelreVia
                 myCommand.CommandType = CommandType.StoredProcedure;
                 myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                 myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
-                myCommand.Parameters.Add(new SqlParameter("@CompletedTime", (object)DateTime.Now));
+                myCommand.Parameters.Add(new SqlParameter("@CompletedTime", DateTime.Now));
                 myCommand.Parameters.Add(new SqlParameter("@Operator", Operator));
                 myCommand.ExecuteNonQuery();
             }
@@ -2696,8 +2696,8 @@ namespace WelreVia
                 myConnection.Open();
                 SqlCommand myCommand = new SqlCommand("dbo.GetTrackingHeaderVersion", myConnection);
                 myCommand.CommandType = CommandType.StoredProcedure;
-                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", (object)WorkflowName));
-                myCommand.Parameters.Add(new SqlParameter("@KeyId", (object)KeyId));
+                myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
+                myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
                 string ReturnString = myCommand.ExecuteScalar() as string;
                 return ReturnString;
             }

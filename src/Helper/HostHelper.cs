@@ -134,12 +134,12 @@ namespace WelreVia.Helper
                         {
                             foreach (string company in HostHelper.BELMEVELInstances[instanceName].Keys)
                             {
-                                PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[instanceName][company].NotifyBELMEVELUsers, Instance, company);
+                                PostMessageToUser(Message, HostHelper.BELMEVELInstances[instanceName][company].NotifyBELMEVELUsers, Instance, company);
                             }
                         }
                         else
                         {
-                            PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[instanceName][CompanyCode].NotifyBELMEVELUsers, Instance, CompanyCode);
+                            PostMessageToUser(Message, HostHelper.BELMEVELInstances[instanceName][CompanyCode].NotifyBELMEVELUsers, Instance, CompanyCode);
                         }
                     }
                 }
@@ -150,12 +150,12 @@ namespace WelreVia.Helper
                         foreach (string company in HostHelper.BELMEVELInstances[Instance].Keys)
                         {
                             CompanyCode = company;
-                            PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[Instance][company].NotifyBELMEVELUsers, Instance, CompanyCode);
+                            PostMessageToUser(Message, HostHelper.BELMEVELInstances[Instance][company].NotifyBELMEVELUsers, Instance, CompanyCode);
                         }
                     }
                     else
                     {
-                        PostMessageToUser(Message, (string)HostHelper.BELMEVELInstances[Instance][CompanyCode].NotifyBELMEVELUsers, Instance, CompanyCode);
+                        PostMessageToUser(Message, HostHelper.BELMEVELInstances[Instance][CompanyCode].NotifyBELMEVELUsers, Instance, CompanyCode);
                     }
                 }
             }
