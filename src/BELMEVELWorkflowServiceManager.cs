@@ -1132,8 +1132,7 @@ namespace WelreVia
             try
             {
                 System.Text.Encoding enc = System.Text.Encoding.GetEncoding("UTF-8");
-                byte[] tmpBytes = enc.GetBytes(InputStr);
-                return tmpBytes;
+                return enc.GetBytes(InputStr);
             }
             catch (Exception ex)
             {
@@ -1146,8 +1145,7 @@ namespace WelreVia
             try
             {
                 System.Text.Encoding enc = System.Text.Encoding.GetEncoding("UTF-8");
-                string tmpBytes = enc.GetString(InputBytes);
-                return tmpBytes;
+                return enc.GetString(InputBytes);
             }
             catch (Exception ex)
             {
@@ -1945,8 +1943,7 @@ namespace WelreVia
                 myCommand.CommandType = CommandType.Text;
                 myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName ?? string.Empty));
                 myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId ?? string.Empty));
-                Guid InstanceId = (Guid)myCommand.ExecuteScalar();
-                return InstanceId;
+                return (Guid)myCommand.ExecuteScalar();
             }
             catch (Exception ex)
             {
@@ -1978,8 +1975,7 @@ namespace WelreVia
                     myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
                     myCommand.Parameters.Add(new SqlParameter("@Name", VariableName));
                     myCommand.CommandType = CommandType.StoredProcedure;
-                    object retVal = myCommand.ExecuteScalar();
-                    return retVal as string;
+                    return myCommand.ExecuteScalar() as string;
                 }
                 catch (Exception ex)
                 {
@@ -2254,8 +2250,7 @@ namespace WelreVia
                     sb.Append("</WorkflowInstance>");
                 }
                 sb.Append("</Query>");
-                string tmpRetVal = sb.ToString();
-                return tmpRetVal;
+                return sb.ToString();
             }
             catch (Exception ex)
             {
@@ -2698,8 +2693,7 @@ namespace WelreVia
                 myCommand.CommandType = CommandType.StoredProcedure;
                 myCommand.Parameters.Add(new SqlParameter("@WorkflowName", WorkflowName));
                 myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
-                string ReturnString = myCommand.ExecuteScalar() as string;
-                return ReturnString;
+                return myCommand.ExecuteScalar() as string;
             }
             catch (Exception ex)
             {

@@ -367,7 +367,6 @@ namespace WelreVia
                 HostHelper.LogMessage(string.Format("CurrentActivity - Instance: {0}; WorkflowName: {1}; KeyId: {2}; CompanyCode: {3};", Instance, WorkflowName, KeyId, CompanyCode));
                 string Simple = string.Empty;
                 string Xml = string.Empty;
-                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
                 WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml);
                 return GetStream(Simple);
             }
@@ -389,9 +388,7 @@ namespace WelreVia
                 HostHelper.LogMessage(string.Format("CurrentActivityStatus - Instance: {0}; WorkflowName: {1}; KeyId: {2}; CompanyCode: {3};", Instance, WorkflowName, KeyId, CompanyCode));
                 string Simple = string.Empty;
                 string Xml = string.Empty;
-                var output = new BELMEVELHostLibrary.BELMEVELOutput();
-                output.IsError = false;
-                output.Message = WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml);
+                WorkflowServiceManager.GetCurrentWorkflowState(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, out Simple, out Xml);
                 return GetStream(Xml);
             }
             catch (Exception ex)
@@ -410,9 +407,6 @@ namespace WelreVia
             try
             {
                 HostHelper.LogMessage(string.Format("ResumeWorkflow - Instance: {0}; WorkflowName: {1}; CompanyCode: {2}; KeyId: {3}; InstanceAction: {4}; Operator: {5}", Instance, WorkflowName, CompanyCode, KeyId, InstanceAction, Operator));
-
-                BELMEVELHostLibrary.BELMEVELOutput output = new BELMEVELHostLibrary.BELMEVELOutput();
-                output.IsError = false;
 
                 return WorkflowServiceManager.Resume(Instance.ToUpper(), CompanyCode, WorkflowName, KeyId, InstanceAction, Operator);
             }

@@ -250,7 +250,6 @@ namespace WelreVia.Helper
 
                 }
 
-                this.NotifyBELMEVELUsers = this.NotifyBELMEVELUsers;
                 this.HostedWorkflows = new Dictionary<string, RemotingObject>();
             }
             catch (Exception ex)

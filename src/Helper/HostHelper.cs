@@ -569,7 +569,6 @@ namespace WelreVia.Helper
             {
                 if (EscalateException(Message))
                 {
-                    EventSourceCreationData mySourceData = new EventSourceCreationData("BELMEVEL Workflow Services", Log);
                     // Creating an event source needs administrative rights. Without them this
                     // throws, and the catch drops the entry.
                     if (!System.Diagnostics.EventLog.SourceExists("BELMEVEL Workflow Services"))
