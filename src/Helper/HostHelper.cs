@@ -571,9 +571,9 @@ namespace WelreVia.Helper
                 {
                     // Creating an event source needs administrative rights. Without them this
                     // throws, and the catch drops the entry.
-                    if (!System.Diagnostics.EventLog.SourceExists("BELMEVEL Workflow Services"))
+                    if (!System.Diagnostics.EventLog.SourceExists(Source))
                     {
-                        System.Diagnostics.EventLog.CreateEventSource("BELMEVEL Workflow Services", Log);
+                        System.Diagnostics.EventLog.CreateEventSource(Source, Log);
                     }
 
                     string MessageToWrite = string.Format("BELMEVELInstance: {0}, Company: {1}, Message: {2}",
@@ -581,7 +581,7 @@ namespace WelreVia.Helper
                     int EventID = 1100;
                     short Category = 1;
 
-                    EventLog.WriteEntry("BELMEVEL Workflow Services", MessageToWrite, EntryType, EventID, Category);
+                    EventLog.WriteEntry(Source, MessageToWrite, EntryType, EventID, Category);
 
 
                     SendEmailNotifications(Message, EntryType, Instance, CompanyCode);
@@ -604,16 +604,16 @@ namespace WelreVia.Helper
             {
                 if (EscalateException(Message))
                 {
-                    if (!System.Diagnostics.EventLog.SourceExists("BELMEVEL Workflow Services"))
+                    if (!System.Diagnostics.EventLog.SourceExists(Source))
                     {
-                        System.Diagnostics.EventLog.CreateEventSource("BELMEVEL Workflow Services", Log);
+                        System.Diagnostics.EventLog.CreateEventSource(Source, Log);
                     }
                     string MessageToWrite = string.Format("BELMEVELInstance: {0}, Company: {1}, Message: {2}",
                         Instance, CompanyCode, Message);
                     int EventID = 1100;
                     short Category = 1;
 
-                    EventLog.WriteEntry("BELMEVEL Workflow Services", MessageToWrite, EntryType, EventID, Category);
+                    EventLog.WriteEntry(Source, MessageToWrite, EntryType, EventID, Category);
                 }
             }
             catch (Exception)
@@ -1013,7 +1013,7 @@ namespace WelreVia.Helper
                 if (!string.IsNullOrEmpty(HostHelper.BELMEVELInstances[Instance][CompanyCode].NotifyBELMEVELUsers))
                 {
                     instance = new BELMEVELInstanceLibrary.GlobalInstance(Instance, "BELMEVEL Workflow Services", Token);
-                    instance.SetOperatorDetails("__SWS", "__SWS", string.Empty, CompanyCode, string.Empty);
+                    instance.SetOperatorDetails(WorkflowOperator, WorkflowOperatorPass, string.Empty, CompanyCode, string.Empty);
                     string[] users = BELMEVELUsers.Split(',');
                     foreach (string user in users)
                     {
