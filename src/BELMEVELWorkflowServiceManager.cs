@@ -54,7 +54,7 @@ namespace WelreVia
                     HostHelper.LogMessage("Version is already deployed. Try retire and redeploy.");
                     HostHelper.WriteEventLogMessage(string.Format("The Version '{0}' of the Workflow '{1}' is already deployed and will therefore be removed and redeployed.", Version, WorkflowName), EventLogEntryType.Warning, Instance, CompanyCode);
                     RemotingObject RemotingObj = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName + "-" + Version];
-                    dynamic Handle = RemotingObj.handle.Unwrap();
+                    dynamic Handle = RemotingObj.Handle.Unwrap();
                     HostHelper.LogMessage("Old version unwrapped, Checking for faults.");
                     Handle.CheckFaulted();
                     Handle.Dispose();
@@ -296,7 +296,7 @@ namespace WelreVia
                     string RemotingObjectIndex = WorkflowName + "-" + WFServiceInfo.WorkflowVersion;
                     if (HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.ContainsKey(RemotingObjectIndex))
                     {
-                        dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[RemotingObjectIndex].handle.Unwrap();
+                        dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[RemotingObjectIndex].Handle.Unwrap();
                         // Tell the IRemoteWorkflowService to close itself completely
                         RemoteWFHandle.Close();
                         RemoteWFHandle.Dispose();
@@ -316,7 +316,7 @@ namespace WelreVia
                 //the old versions left hosted are closed and unloaded too.
                 foreach (RemotingObject OldVersion in HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.Values)
                 {
-                    dynamic OldVersionHandle = OldVersion.handle.Unwrap();
+                    dynamic OldVersionHandle = OldVersion.Handle.Unwrap();
                     OldVersionHandle.Close();
                     OldVersionHandle.Dispose();
                     AppDomain.Unload(OldVersion.ObjectDomain);
@@ -347,7 +347,7 @@ namespace WelreVia
                     if (HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.ContainsKey(WorkflowName))
                     {
                         BELMEVELListOutput Output = new BELMEVELListOutput();
-                        dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].handle.Unwrap();
+                        dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].Handle.Unwrap();
 
                         List<string> Operations = RemoteWFHandle.GetOperations();
 
@@ -439,19 +439,19 @@ namespace WelreVia
                             HostHelper.LogMessage("LoadAllCompanyDetails - Company Query Complete");
                             // 2.2 Load and serialize
                             string DeploymentPath = string.Empty;
-                            CompanyInfo CompanyXML = new CompanyInfo(Doc);
-                            DeploymentPath = CompanyXML.DeploymentFolder;
+                            CompanyInfo CompanySettings = new CompanyInfo(Doc);
+                            DeploymentPath = CompanySettings.DeploymentFolder;
 
                             if (!string.IsNullOrEmpty(DeploymentPath))
                             {
                                 DeploymentPath = DeploymentPath + "Company_" + CompanyId + "\\";
-                                CompanyXML.DeploymentPath = DeploymentPath;
+                                CompanySettings.DeploymentPath = DeploymentPath;
                                 if (!Directory.Exists(DeploymentPath))
                                 {
                                     Directory.CreateDirectory(DeploymentPath);
                                 }
                                 StreamWriter w = new StreamWriter(DeploymentPath + "DefaultEmailSettings.xml", false);
-                                w.Write(CompanyXML.ToEncryptedString());
+                                w.Write(CompanySettings.ToEncryptedString());
                                 w.Close();
                             }
                             // 2.3 Set up shared memory structure...
@@ -461,18 +461,18 @@ namespace WelreVia
                             }
                             if (!HostHelper.BELMEVELInstances[Instance].ContainsKey(CompanyId))
                             {
-                                HostHelper.BELMEVELInstances[Instance].Add(CompanyId, CompanyXML);
+                                HostHelper.BELMEVELInstances[Instance].Add(CompanyId, CompanySettings);
                             }
                             else
                             {
                                 //Company has already loaded, this might be a refresh. We need to retain the hosted workflows on getting a new company document from the server.
                                 Dictionary<string, RemotingObject> HostedWorkflows = HostHelper.BELMEVELInstances[Instance][CompanyId].HostedWorkflows;
-                                HostHelper.BELMEVELInstances[Instance][CompanyId] = CompanyXML;
+                                HostHelper.BELMEVELInstances[Instance][CompanyId] = CompanySettings;
                                 HostHelper.BELMEVELInstances[Instance][CompanyId].HostedWorkflows = HostedWorkflows;
                                 //reset the setup values for this company, this will refresh / update all existing hosted workflows...
                                 foreach (RemotingObject Obj in HostHelper.BELMEVELInstances[Instance][CompanyId].HostedWorkflows.Values)
                                 {
-                                    dynamic Handle = Obj.handle.Unwrap();
+                                    dynamic Handle = Obj.Handle.Unwrap();
                                     Handle.SetupValues(HostHelper.BELMEVELInstances[Instance][CompanyId].ToString(), Instance, CompanyId);
                                     Exception ex = Handle.GetExceptionThrown();
                                     if (ex != null)
@@ -523,7 +523,7 @@ namespace WelreVia
                 var WorkflowName = WorkflowNameIn + "-" + Version;
                 if (HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.ContainsKey(WorkflowName))
                 {
-                    dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].handle.Unwrap();
+                    dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].Handle.Unwrap();
                     // Tell the IRemoteWorkflowService to close itself completely
                     RemoteWFHandle.Close();
                     // Check to see if the IRemoteWorkflowService is faulted
@@ -760,10 +760,10 @@ namespace WelreVia
                                 if (SecurityLinkage != null)
                                 {
                                     string Header = (SecurityCacheDoc.SelectSingleNode("//Variables/SYSPROESL")).InnerText;
-                                    var tmpGUIDs = (Dictionary<string, Guid>)BinarySerializationHelper.ReadFromFile(BaseFolder + "SL" + OperationName + ".sll");
-                                    if (tmpGUIDs.ContainsKey(KeyId))
+                                    var LinkageGuids = (Dictionary<string, Guid>)BinarySerializationHelper.ReadFromFile(BaseFolder + "SL" + OperationName + ".sll");
+                                    if (LinkageGuids.ContainsKey(KeyId))
                                     {
-                                        IsSecured = (tmpGUIDs[KeyId].ToString() == Header);
+                                        IsSecured = (LinkageGuids[KeyId].ToString() == Header);
                                     }
                                 }
                             }
@@ -816,12 +816,12 @@ namespace WelreVia
                 }
                 else
                 {
-                    BELMEVELOutput OutPut =  new BELMEVELOutput();
-                    OutPut.IsError = true;
-                    OutPut.Message = string.Format("Unauthorized access to operation '{0}' in workflow '{1}' by operator '{2}'.", OperationName, WorkflowName, OperatorNo.Trim());
+                    BELMEVELOutput Output =  new BELMEVELOutput();
+                    Output.IsError = true;
+                    Output.Message = string.Format("Unauthorized access to operation '{0}' in workflow '{1}' by operator '{2}'.", OperationName, WorkflowName, OperatorNo.Trim());
 
-                    HostHelper.SendEmailNotifications(OutPut.Message, EventLogEntryType.FailureAudit, Instance, CompanyCode, true);
-                    return OutPut;
+                    HostHelper.SendEmailNotifications(Output.Message, EventLogEntryType.FailureAudit, Instance, CompanyCode, true);
+                    return Output;
 
                 }
             }
@@ -845,7 +845,7 @@ namespace WelreVia
                     throw new Exception(string.Format("GetWorkflowOperationParameters - Workflow {0} with Operation {1} and Company {2} cannot be resolved.", WorkflowName, OperationName, CompanyCode));
                 }
                 BELMEVELListOutput Output = new BELMEVELListOutput();
-                dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName + "-" + WFServiceInfo.WorkflowVersion].handle.Unwrap();
+                dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName + "-" + WFServiceInfo.WorkflowVersion].Handle.Unwrap();
                 List<string> Params = RemoteWFHandle.GetParameters(OperationName);
                 Exception RaisedException = RemoteWFHandle.GetExceptionThrown();
                 if (RaisedException != null)
@@ -1016,14 +1016,14 @@ namespace WelreVia
                     sb.Append(string.Format("<Status><![CDATA[{0}]]></Status>", Reader["Status"].ToString()));
                     var Status = (int)Reader["Status"];
 
-                    string Strstatus = null;
-                    if (Status == 201) { Strstatus = "Executing"; }
-                    else if (Status == 202) { Strstatus = "Completed"; }
-                    else if (Status == 203) { Strstatus = "Canceled"; }
-                    else if (Status == 204) { Strstatus = "Error"; }
-                    else { Strstatus = "Unknown"; }
+                    string StatusDescription = null;
+                    if (Status == 201) { StatusDescription = "Executing"; }
+                    else if (Status == 202) { StatusDescription = "Completed"; }
+                    else if (Status == 203) { StatusDescription = "Canceled"; }
+                    else if (Status == 204) { StatusDescription = "Error"; }
+                    else { StatusDescription = "Unknown"; }
 
-                    sb.Append(string.Format("<StatusDescription><![CDATA[{0}]]></StatusDescription>", Strstatus));
+                    sb.Append(string.Format("<StatusDescription><![CDATA[{0}]]></StatusDescription>", StatusDescription));
                     object Start = Reader["ActivityStartDate"];
                     object End = Reader["ActivityEndDate"];
                     if (End is DBNull)
@@ -1071,20 +1071,20 @@ namespace WelreVia
                 Reader = myCommand.ExecuteReader();
                 if (Reader.Read())
                 {
-                    object testdate = Reader["EndDate"];
-                    if (!(testdate is DBNull))
+                    object EndDateValue = Reader["EndDate"];
+                    if (!(EndDateValue is DBNull))
                     {
-                        WorkflowEndDate = (DateTime)testdate;
+                        WorkflowEndDate = (DateTime)EndDateValue;
                     }
                     else
                     {
                         WorkflowEndDate = DateTime.Now.ToLocalTime();
                     }
 
-                    object Stest = Reader["StartDate"];
-                    if (!(Stest is DBNull))
+                    object StartDateValue = Reader["StartDate"];
+                    if (!(StartDateValue is DBNull))
                     {
-                        WorkflowStartDate = (DateTime)Stest;
+                        WorkflowStartDate = (DateTime)StartDateValue;
                     }
                     else
                     {
@@ -1118,8 +1118,8 @@ namespace WelreVia
         {
             try
             {
-                BELMEVELEncryption SProCrypt = new BELMEVELEncryption();
-                return SProCrypt.EncryptXMLString(InputStr);
+                BELMEVELEncryption Encryption = new BELMEVELEncryption();
+                return Encryption.EncryptXMLString(InputStr);
             }
             catch (Exception ex)
             {
@@ -1157,8 +1157,8 @@ namespace WelreVia
         {
             try
             {
-                BELMEVELEncryption SProCrypt = new BELMEVELEncryption();
-                return SProCrypt.DecryptString(InputStr);
+                BELMEVELEncryption Encryption = new BELMEVELEncryption();
+                return Encryption.DecryptString(InputStr);
             }
             catch (Exception ex)
             {
@@ -1604,7 +1604,7 @@ namespace WelreVia
 
                         foreach (RemotingObject obj in CompanyClassObj.HostedWorkflows.Values)
                         {
-                            dynamic Handle = obj.handle.Unwrap();
+                            dynamic Handle = obj.Handle.Unwrap();
                             // Tell the IRemoteWorkflowService to close itself completely
                             Handle.Close();
                             Handle.Dispose();
@@ -1657,7 +1657,7 @@ namespace WelreVia
                 if (HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows.ContainsKey(WorkflowName))
                 {
                     BELMEVELListOutput Output = new BELMEVELListOutput();
-                    dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].handle.Unwrap();
+                    dynamic RemoteWFHandle = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WorkflowName].Handle.Unwrap();
 
                     List<string> Operations = RemoteWFHandle.GetOperations();
 
@@ -2011,12 +2011,12 @@ namespace WelreVia
                 myCommand.Parameters.Add(new SqlParameter("@KeyId", KeyId));
                 myCommand.CommandType = CommandType.StoredProcedure;
                 Reader = myCommand.ExecuteReader();
-                Dictionary<string, string> tmpRetVal = new Dictionary<string, string>();
+                Dictionary<string, string> Variables = new Dictionary<string, string>();
                 while (Reader.Read())
                 {
-                    tmpRetVal.Add(Reader["Name"].ToString(), (Reader["Value"] as string));
+                    Variables.Add(Reader["Name"].ToString(), (Reader["Value"] as string));
                 }
-                return tmpRetVal;
+                return Variables;
             }
             catch (Exception ex)
             {
@@ -2054,22 +2054,22 @@ namespace WelreVia
                 myCommand.CommandType = CommandType.StoredProcedure;
                 Reader = myCommand.ExecuteReader();
                 
-                List<string> tmpRetVal = new List<string>();
+                List<string> KeyIds = new List<string>();
                 while (Reader.Read())
                 {
                     if (string.IsNullOrEmpty(Status))
                     {
-                        tmpRetVal.Add(Reader["KeyId"] as string);
+                        KeyIds.Add(Reader["KeyId"] as string);
                     }
                     else 
                     {
                         if (Status == Reader["Status"] as string) 
                         {
-                            tmpRetVal.Add(Reader["KeyId"] as string);
+                            KeyIds.Add(Reader["KeyId"] as string);
                         }
                     }
                 }
-                return tmpRetVal;
+                return KeyIds;
             }
             catch (Exception ex)
             {
@@ -2115,14 +2115,14 @@ namespace WelreVia
                 myConnection.Open();
                 if (!string.IsNullOrEmpty(VariablesIncluded))
                 {
-                    foreach (string TempVar in VariablesIncluded.Split(','))
+                    foreach (string VariableName in VariablesIncluded.Split(','))
                     {
-                        InstanceVarsList.Add(TempVar.Trim());
+                        InstanceVarsList.Add(VariableName.Trim());
                         if (!string.IsNullOrEmpty(InstanceVars))
                         {
                             InstanceVars += ", ";
                         }
-                        InstanceVars += QuoteIdentifier(TempVar);
+                        InstanceVars += QuoteIdentifier(VariableName);
                     }
                     if (!VariablesIncluded.Contains("BELMEVELOperator"))
                     {
@@ -2139,15 +2139,15 @@ namespace WelreVia
                     }.ExecuteReader();
                     while (RelevantVariablesReader.Read())
                     {
-                        string tmpVal = RelevantVariablesReader["Name"] as string;
-                        if (tmpVal != "KeyId")
+                        string VariableName = RelevantVariablesReader["Name"] as string;
+                        if (VariableName != "KeyId")
                         {
                             if (!string.IsNullOrEmpty(InstanceVars))
                             {
                                 InstanceVars += ", ";
                             }
-                            InstanceVars += QuoteIdentifier(tmpVal);
-                            InstanceVarsList.Add(tmpVal);
+                            InstanceVars += QuoteIdentifier(VariableName);
+                            InstanceVarsList.Add(VariableName);
                         }
                     }
                     if (string.IsNullOrEmpty(InstanceVars))
@@ -2200,9 +2200,9 @@ namespace WelreVia
                 sb.AppendFormat("<Column>{0}</Column>", "Status");
                 sb.AppendFormat("<Column>{0}</Column>", "CurrentActivity");
                 sb.AppendFormat("<Column>{0}</Column>", "BELMEVELOperator");
-                foreach (string tmpVar in InstanceVarsList)
+                foreach (string VariableName in InstanceVarsList)
                 {
-                    sb.AppendFormat("<Column>{0}</Column>", tmpVar);
+                    sb.AppendFormat("<Column>{0}</Column>", VariableName);
                 }
                 sb.Append("</ColumnsReturned>");
                 AllInstancesReader = new SqlCommand(QueryBuilder.ToString(), myConnection)
@@ -2243,9 +2243,9 @@ namespace WelreVia
                     sb.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", "Status", AllInstancesReader["Status"]);
                     sb.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", "CurrentActivity", AllInstancesReader["CurrentActivity"]);
                     sb.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", "BELMEVELOperator", AllInstancesReader["BELMEVELOperator"]);
-                    foreach (string tmpVar in InstanceVarsList)
+                    foreach (string VariableName in InstanceVarsList)
                     {
-                        sb.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", tmpVar, AllInstancesReader[tmpVar]);
+                        sb.AppendFormat("<{0}><![CDATA[{1}]]></{0}>", VariableName, AllInstancesReader[VariableName]);
                     }
                     sb.Append("</WorkflowInstance>");
                 }
@@ -2317,7 +2317,7 @@ namespace WelreVia
                     //check if we have this workflow and version. Unload it if so.
                     HostHelper.WriteEventLogMessage(string.Format("The Version '{0}' of the Workflow '{1}' is already deployed and will therefore be removed and redeployed.", WFServiceInfo.WorkflowName, WFServiceInfo.WorkflowVersion), EventLogEntryType.Warning, Instance, CompanyCode);
                     RemotingObject RemotingObj = HostHelper.BELMEVELInstances[Instance][CompanyCode].HostedWorkflows[WFServiceInfo.WorkflowName + "-" + WFServiceInfo.WorkflowVersion];
-                    dynamic Handle = RemotingObj.handle.Unwrap();
+                    dynamic Handle = RemotingObj.Handle.Unwrap();
                     Handle.CheckFaulted();
                     Handle.Dispose();
                     AppDomain.Unload(RemotingObj.ObjectDomain);
@@ -2363,7 +2363,7 @@ namespace WelreVia
                     }
                 }
                 HostHelper.LogMessage("CreateInstanceFrom with assemblies...");
-                ObjectInstance.handle = Domain.CreateInstanceFrom(Assembly.GetExecutingAssembly().Location.Replace("WelreVia.dll", "WelreViaWrapper.dll"),
+                ObjectInstance.Handle = Domain.CreateInstanceFrom(Assembly.GetExecutingAssembly().Location.Replace("WelreVia.dll", "WelreViaWrapper.dll"),
                                                                     "WelreViaWrapper.WorkflowHostWrapper",
                                                                     false,
                                                                     BindingFlags.CreateInstance,
@@ -2379,7 +2379,7 @@ namespace WelreVia
                                                                                     HostHelper.BELMEVELInstances[Instance][CompanyCode].ToString()
                                                                     }, null, null);
 
-                dynamic TempHandle = ObjectInstance.handle.Unwrap();
+                dynamic TempHandle = ObjectInstance.Handle.Unwrap();
 
                 Exception WCFException = TempHandle.GetExceptionThrown();
 

@@ -324,9 +324,9 @@ namespace WelreVia.Helper
                     {
                         string exchangeHost = new Uri(Address).Host;
                         ServicePointManager.ServerCertificateValidationCallback =
-                            (param0, param1, param2, param3) => param3 == SslPolicyErrors.None ||
-                                (param0 is HttpWebRequest &&
-                                 string.Equals(((HttpWebRequest)param0).RequestUri.Host, exchangeHost, StringComparison.OrdinalIgnoreCase));
+                            (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None ||
+                                (sender is HttpWebRequest &&
+                                 string.Equals(((HttpWebRequest)sender).RequestUri.Host, exchangeHost, StringComparison.OrdinalIgnoreCase));
                     }
                     else
                     {

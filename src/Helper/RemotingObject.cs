@@ -15,7 +15,7 @@ namespace WelreVia.Helper
             set;
         }
 
-        public ObjectHandle handle
+        public ObjectHandle Handle
         {
             get;
             set;
