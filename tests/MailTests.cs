@@ -85,7 +85,7 @@ namespace WelreVia.Tests
         }
     }
 
-    /// <summary>Jobs 8, 9 and 32, and the notification rules they rest on.</summary>
+    /// <summary>The test mails by SMTP and Exchange, the error notifications, and the rules they rest on.</summary>
     [Collection("Host")]
     public class MailTests : IDisposable
     {

@@ -9,7 +9,7 @@ using static WelreVia.Tests.HostFixture;
 
 namespace WelreVia.Tests
 {
-    /// <summary>Jobs 1-7, 10, 11 and 19, and the rules they rest on.</summary>
+    /// <summary>Version, settings, folders, companies, stylesheets, images and the security check, and the rules they rest on.</summary>
     [Collection("Host")]
     public class ServiceTests
     {

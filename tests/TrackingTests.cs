@@ -7,7 +7,7 @@ using static WelreVia.Tests.HostFixture;
 
 namespace WelreVia.Tests
 {
-    /// <summary>Jobs 14, 21, 24 and 26-31 on tracking rows that the test puts into the company database.</summary>
+    /// <summary>Listings, force-stop, states, instances, variables and tracking XML on tracking rows that the test puts into the company database.</summary>
     [Collection("Host")]
     public class TrackingTests
     {

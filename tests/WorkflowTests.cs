@@ -20,7 +20,7 @@ namespace WelreVia.Tests
         }
     }
 
-    /// <summary>Jobs 12, 13, 15-18, 20, 22, 23 and 25 on the sample workflow Order of the ERP stand-in.</summary>
+    /// <summary>Deploying, starting, listing, messaging, stopping, removing and resuming the sample workflow Order of the ERP stand-in.</summary>
     [Collection("Host")]
     public class WorkflowTests
     {
