@@ -2449,14 +2449,13 @@ namespace WelreVia
             try
             {
                 string UpperHTMLBody = HtmlBody.ToUpper();
-                string LowerHTMLBody = HtmlBody;
                 List<string> Output = new List<string>();
                 int StartIndex = 0;
                 while (UpperHTMLBody.IndexOf("SRC=\"", StartIndex) != -1)
                 {
                     StartIndex = UpperHTMLBody.IndexOf("SRC=\"", StartIndex) + 5;
-                    int BodyLength = UpperHTMLBody.IndexOf("\"", StartIndex) - StartIndex;
-                    string FileName = LowerHTMLBody.Substring(StartIndex, BodyLength);
+                    int FileNameLength = UpperHTMLBody.IndexOf("\"", StartIndex) - StartIndex;
+                    string FileName = HtmlBody.Substring(StartIndex, FileNameLength);
                     if (FileName.StartsWith("file:///"))
                     {
                         FileName = FileName.Remove(0, 8);

@@ -431,8 +431,8 @@ namespace WelreVia.Helper
                 {
                     // 5 is the length of SRC=" so pos lands on the first character of the path.
                     pos = OldCapitalBody.IndexOf("SRC=\"", pos) + 5;
-                    int quote = OldCapitalBody.IndexOf("\"", pos) - pos;
-                    string source = NewBody.Substring(pos, quote);
+                    int sourceLength = OldCapitalBody.IndexOf("\"", pos) - pos;
+                    string source = NewBody.Substring(pos, sourceLength);
                     string name = source;
                     if (name.StartsWith("file:///"))
                     {
@@ -496,8 +496,8 @@ namespace WelreVia.Helper
                 while (OldCapitalBody.IndexOf("SRC=\"", pos) != -1)
                 {
                     pos = OldCapitalBody.IndexOf("SRC=\"", pos) + 5;
-                    int quote = OldCapitalBody.IndexOf("\"", pos) - pos;
-                    string source = NewBody.Substring(pos, quote);
+                    int sourceLength = OldCapitalBody.IndexOf("\"", pos) - pos;
+                    string source = NewBody.Substring(pos, sourceLength);
                     string name = source;
                     if (name.StartsWith("file:///"))
                     {
